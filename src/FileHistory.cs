@@ -123,9 +123,7 @@ internal sealed class FileHistory
                 DiagnosticLog.Exception("history.read", exception);
             }
         }
-        var ordered = new List<FileVersion>();
-        ordered.AddRange(result.OrderByDescending(v => v.ReplacedAt));
-        return new ReadOnlyList<FileVersion>(ordered);
+        return [.. result.OrderByDescending(v => v.ReplacedAt)];
     }
 
     /// <summary>Löscht alles, was länger als <see cref="RetentionDays"/> Tage alt ist, samt leeren Ordnern. Bei Aufbewahrung 0 wird alles gelöscht.</summary>
