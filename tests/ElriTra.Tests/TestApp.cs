@@ -1,15 +1,20 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(ElriTra.Tests.TestApp))]
 
 namespace ElriTra.Tests;
 
-/// <summary>The headless Avalonia application that [AvaloniaFact] tests run on.</summary>
+/// <summary>The headless Avalonia application that [AvaloniaFact] tests run on, with the program's themes.</summary>
 public sealed class TestApp : Application
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        Styles.Add(new StyleInclude(new Uri("avares://ElriTra/")) { Source = new Uri("avares://AvaloniaEdit/Themes/Fluent/AvaloniaEdit.xaml") });
+    }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
