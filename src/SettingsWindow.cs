@@ -215,9 +215,7 @@ sealed class SettingsWindow : Window
         audioPage = new AudioSettingsPanel(microphoneId, stopOnEdit, intelligent);
         audioTab.Content = audioPage;
         tabs.Items.Add(audioTab);
-        cameraPage = new CameraPreviewPanel(
-            cameraSettings ?? new CameraSettings(),
-            showsApply: false);
+        cameraPage = new CameraPreviewPanel(cameraSettings ?? new CameraSettings());
         cameraTab.Content = cameraPage;
         tabs.Items.Add(cameraTab);
         tabs.SelectionChanged += async (_, e) =>

@@ -35,7 +35,7 @@ internal sealed class CameraCaptureWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = new SolidColorBrush(Color.FromRgb(243, 245, 247));
 
-        camera = new CameraPreviewPanel(settings, preferCurrentPixelFormat: true);
+        camera = new CameraPreviewPanel(settings, autoStart: true);
         photograph = new Button
         {
             IsEnabled = false, Width = 92, Height = 92, Padding = new Thickness(0),
