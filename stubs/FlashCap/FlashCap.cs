@@ -89,7 +89,6 @@ namespace FlashCap
         public Task StartAsync(CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            ObjectDisposedException.ThrowIf(stop.IsCancellationRequested, this);
             if (running.IsCompleted) running = Task.Run(RunAsync);
             return Task.CompletedTask;
         }

@@ -7,7 +7,7 @@ using Avalonia.Themes.Fluent;
 
 namespace ElriTra.Tests;
 
-/// <summary>The headless Avalonia application that [AvaloniaFact] tests run on, with the program's themes.</summary>
+/// <summary>The headless Avalonia application that [AvaloniaFact] tests run on, with the program's themes; Skia draws, so bitmaps decode and encode for real.</summary>
 public sealed class TestApp : Application
 {
     public override void Initialize()
