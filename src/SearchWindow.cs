@@ -28,6 +28,55 @@ internal sealed class SearchWindow : Window
     internal event Action ReplaceAllRequested;
     internal event Action SelectionScopeRequested;
 
+    internal SearchWindow()
+    {
+        Title = "Suchen und Ersetzen";
+        Width = 480;
+        SizeToContent = SizeToContent.Height;
+        CanResize = false;
+        ShowInTaskbar = false;
+        FindText = new TextBox();
+        ReplaceText = new TextBox();
+        MatchCase = new CheckBox { Content = "Groß-/Kleinschreibung beachten" };
+        CurrentDocument = new RadioButton { Content = "Aktuelles Dokument", IsChecked = true };
+        AllDocuments = new RadioButton { Content = "Alle offenen Dokumente" };
+        SelectionOnly = new RadioButton { Content = "Nur in der Auswahl" };
+        StatusText = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+
+        Grid grid = new Grid
+        {
+            Margin = new Thickness(12),
+            ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+            RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto,Auto")
+        };
+        Add(new TextBlock { Text = "Suchen nach:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 6) }, 0, grid: grid);
+        Add(FindText, 0, 1, grid: grid);
+        Add(new TextBlock { Text = "Ersetzen durch:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 6) }, 1, grid: grid);
+        Add(ReplaceText, 1, 1, grid: grid);
+        FindText.Margin = ReplaceText.Margin = new Thickness(0, 0, 0, 6);
+        Add(MatchCase, 2, 0, 2, grid);
+        // The three scope options share one parent and so form one group.
+        Add(new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 12,
+            Children = { CurrentDocument, AllDocuments, SelectionOnly }
+        }, 3, 0, 2, grid);
+
+        WrapPanel buttons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0), ItemSpacing = 6, LineSpacing = 6 };
+        Button("Weitersuchen", RaiseFindNext, true, buttons);
+        Button("Alle suchen", RaiseFindAll, buttons: buttons);
+        Button("Ersetzen", RaiseReplace, buttons: buttons);
+        Button("Alle ersetzen", RaiseReplaceAll, buttons: buttons);
+        Add(buttons, 4, 0, 2, grid);
+        Add(StatusText, 5, 0, 2, grid);
+        Content = grid;
+
+        SelectionOnly.IsCheckedChanged += SelectionScopeChanged;
+        Closing += HandleWindowClosing;
+        KeyDown += HandleKeyDown;
+    }
+
     internal void FocusSearch()
     {
         FindText.Focus(Avalonia.Input.NavigationMethod.Unspecified);
