@@ -39,6 +39,24 @@ public sealed class CameraTests
     }
 
     [AvaloniaFact]
+    public async Task SettingsCameraTabSavesChosenDeviceAndMode()
+    {
+        CameraSettings? saved = null;
+        var window = new SettingsWindow(4, "gpt-5.5", "default", [], 7,
+            (_, _, _, _, _, _, _, _, _, camera, _) => saved = camera);
+        window.ShowCameraTab();
+        window.Show();
+        var modes = window.GetVisualDescendants().OfType<ComboBox>().First(c => AutomationProperties.GetName(c) == "Kameraauflösung auswählen");
+        await Until(() => modes.ItemCount == 2);
+
+        modes.SelectedIndex = 1;
+        window.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Speichern")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal(new CameraSettings("StandIn:ersatzkamera", "320x240|Bmp|30"), saved);
+        Assert.False(window.IsVisible);
+    }
+
+    [AvaloniaFact]
     public void ForOcrReencodesPhotoAsPng()
     {
         using var source = new SKBitmap(40, 30);
