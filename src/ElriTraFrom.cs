@@ -514,12 +514,10 @@ namespace ElriTra
                 {
                     var fs = new FileStream(SaveFileDialog1.FileName, FileMode.Create, FileAccess.Write);
                     StreamWriter s = new StreamWriter(fs);
-                    // Each line is written with WriteLine, so the file always ends with a line
-                    // break. For example, "a\nb" is saved as "a\r\nb\r\n". The StreamWriter
-                    // defaults to UTF-8.
+                    // The lines are joined with line breaks, so a file opened and saved keeps its
+                    // text. The StreamWriter defaults to UTF-8.
                     string[] tempFile = this.MainRichTextBox.Lines;
-                    for (int i = tempFile.GetLowerBound(0), loopTo = tempFile.GetUpperBound(0); i <= loopTo; i++)
-                        s.WriteLine(tempFile[i]);
+                    s.Write(string.Join(s.NewLine, tempFile));
                     s.Close();
 
                     this.savedFileName = SaveFileDialog1.FileName.ToString();
@@ -546,8 +544,7 @@ namespace ElriTra
                     var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
                     StreamWriter s = new StreamWriter(fs);
                     string[] tempFile = this.MainRichTextBox.Lines;
-                    for (int i = tempFile.GetLowerBound(0), loopTo = tempFile.GetUpperBound(0); i <= loopTo; i++)
-                        s.WriteLine(tempFile[i]);
+                    s.Write(string.Join(s.NewLine, tempFile));
                     s.Close();
                 }
             }
@@ -578,8 +575,7 @@ namespace ElriTra
                     var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
                     StreamWriter s = new StreamWriter(fs);
                     string[] tempFile = this.MainRichTextBox.Lines;
-                    for (int i = tempFile.GetLowerBound(0), loopTo = tempFile.GetUpperBound(0); i <= loopTo; i++)
-                        s.WriteLine(tempFile[i]);
+                    s.Write(string.Join(s.NewLine, tempFile));
                     s.Close();
                 }
             }
@@ -596,6 +592,13 @@ namespace ElriTra
             this.MainRichTextBox.BackColor = My.MySettingsProperty.Settings.backgroundColor;
             this.BackColor = My.MySettingsProperty.Settings.backgroundColor;
             this.MainRichTextBox.Font = My.MySettingsProperty.Settings.fontType;
+            // Ticks the theme whose colours were restored.
+            Color fore = this.MainRichTextBox.ForeColor, back = this.BackColor;
+            BlackGreenToolStripMenuItem.Checked = fore == Color.Lime && back == Color.Black;
+            BlackWhiteToolStripMenuItem.Checked = fore == Color.White && back == Color.Black;
+            BlackOrangeToolStripMenuItem.Checked = fore == Color.Orange && back == Color.Black;
+            WhiteBlackToolStripMenuItem.Checked = fore == Color.Black && back == Color.White;
+            BlueWhiteToolStripMenuItem.Checked = fore == Color.White && back == Color.Blue;
         }
 
         /// <summary>
