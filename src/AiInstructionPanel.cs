@@ -37,6 +37,85 @@ internal sealed class AiInstructionPanel : UserControl
     internal string Result { get; private set; } = "";
     internal Button? DictationButton { get; private set; }
 
+    /// <summary>
+    /// Builds the chat for one selection. runInline shows its status text while the request runs
+    /// and returns the reply.
+    /// </summary>
+    internal AiInstructionPanel(string selection,
+        Func<string, Func<CancellationToken, Task<AiChatReply>>, Task<AiChatReply>> runInline)
+    {
+        this.runInline = runInline;
+        chat = new AiInstructionChat(selection);
+        var close = new Button { Content = "✕", Background = Brushes.Transparent, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        ToolTip.SetTip(close, "KI-Chat schließen");
+        Avalonia.Automation.AutomationProperties.SetName(close, "KI-Chat schließen");
+        close.Click += OnCloseClick;
+        var header = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+        DockPanel.SetDock(close, Dock.Right);
+        header.Children.Add(close);
+        header.Children.Add(new TextBlock
+        {
+            Text = selection.Length > 0 ? "KI-Chat zur Auswahl" : "KI-Chat: neuen Text erstellen",
+            FontWeight = FontWeight.SemiBold,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+        });
+
+        transcript = new TextEditor
+        {
+            IsReadOnly = true,
+            WordWrap = true,
+            MinHeight = 120,
+            Text = "Beschreibe, was die KI mit dem markierten Text tun soll. Rückfragen und Ergebnisse erscheinen hier; „Vergleichen“ zeigt das Ergebnis neben dem Original.\n"
+        };
+        instruction = new TextBox
+        {
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            MinHeight = 56,
+            MaxHeight = 160,
+            PlaceholderText = "Anweisung an die KI · Enter sendet, Umschalt+Enter neue Zeile"
+        };
+        Avalonia.Automation.AutomationProperties.SetName(instruction, "Anweisung an die KI");
+        // Tunnelled so Enter reaches the handler before the text box inserts a line break itself.
+        instruction.AddHandler(KeyDownEvent, OnInstructionKeyDown, RoutingStrategies.Tunnel);
+        instruction.TextChanged += OnInstructionTextChanged;
+        web = new CheckBox { Content = "Websuche erlauben", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        ToolTip.SetTip(web, "Die KI darf für aktuelle Fakten im Web suchen und nennt ihre Quellen.");
+
+        send = new Button { Content = "Senden", IsEnabled = false };
+        send.Click += OnSendClick;
+        compare = new Button { Content = "Vergleichen", IsEnabled = false };
+        ToolTip.SetTip(compare, "Ergebnis mit dem Original vergleichen und übernehmen");
+        compare.Click += OnCompareClick;
+        var cancel = new Button { Content = "Abbrechen" };
+        cancel.Click += OnCancelClick;
+        actionButtons = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        actionButtons.Children.Add(send);
+        actionButtons.Children.Add(compare);
+        actionButtons.Children.Add(cancel);
+        var actions = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
+        DockPanel.SetDock(web, Dock.Left);
+        actions.Children.Add(web);
+        actions.Children.Add(actionButtons);
+
+        var layout = new DockPanel();
+        DockPanel.SetDock(header, Dock.Top);
+        DockPanel.SetDock(actions, Dock.Bottom);
+        DockPanel.SetDock(instruction, Dock.Bottom);
+        layout.Children.Add(header);
+        layout.Children.Add(actions);
+        layout.Children.Add(instruction);
+        layout.Children.Add(new Border
+        {
+            BorderBrush = Brushes.LightGray,
+            BorderThickness = new Thickness(1),
+            Margin = new Thickness(0, 0, 0, 6),
+            Child = transcript
+        });
+        Content = new Border { Padding = new Thickness(10), Background = Brushes.White, Child = layout };
+        AttachedToVisualTree += OnAttachedToVisualTree;
+    }
+
     internal void FocusInstruction() => instruction.Focus();
 
     internal void ConfigureDictation(

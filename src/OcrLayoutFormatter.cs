@@ -60,6 +60,7 @@ internal static class OcrLayoutFormatter
     }
     private static int Span(JsonElement cell,string name,int remaining)
     {
-        return cell.ValueKind==JsonValueKind.Object&&cell.TryGetProperty(name,out var value)&&value.TryGetInt32(out int span)?Math.Clamp(span,1,remaining):1;
+        // Like Property, a null or missing span counts as 1.
+        return cell.ValueKind==JsonValueKind.Object&&cell.TryGetProperty(name,out var value)&&value.ValueKind==JsonValueKind.Number&&value.TryGetInt32(out int span)?Math.Clamp(span,1,remaining):1;
     }
 }

@@ -70,8 +70,10 @@ internal sealed class RealtimeTranscription : IAsyncDisposable
         RealtimeTranscription? session = null;
         try
         {
+            // The same address as the other AI functions (OPENAI_BASE_URL), with https turned into
+            // wss and http into ws.
             await socket.ConnectAsync(
-                new Uri("wss://api.openai.com/v1/realtime?intent=transcription"), token).ConfigureAwait(false);
+                new Uri("ws" + OpenAiOcr.BaseUrl[4..] + "/realtime?intent=transcription"), token).ConfigureAwait(false);
             session = new RealtimeTranscription(socket, onText);
             await session.ConfigureAsync(model, token).ConfigureAwait(false);
             return session;
