@@ -268,8 +268,8 @@ public sealed partial class MainWindow : Window
         {
             // The content is downloaded before the state is read; the state stored in the link is
             // what the later upload compares against.
-            byte[] content = await client.DownloadAsync(entry.Path);
-            ElriTra.Remote.RemoteFileState state = await client.StatAsync(entry.Path);
+            byte[] content = await client.DownloadAsync(entry.Path, CancellationToken.None);
+            ElriTra.Remote.RemoteFileState state = await client.StatAsync(entry.Path, CancellationToken.None);
             OpenRemoteCopy(profile, url, content, state);
             return true;
         }
@@ -299,7 +299,7 @@ public sealed partial class MainWindow : Window
         }
         messageStatus.Text = $"Öffne {url} …";
         (ElriTra.Remote.IRemoteClient client, ElriTra.Remote.RemoteProfile connected)? link = await
-            remote.ConnectAsync(this, profile, location => messageStatus.Text = location);
+            remote.ConnectAsync(this, profile, location => messageStatus.Text = location, CancellationToken.None);
         // A null result means the connection was cancelled or failed; ConnectAsync handles
         // reporting, so this returns silently.
         if (link is not { } connection) return;
