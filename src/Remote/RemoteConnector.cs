@@ -457,7 +457,7 @@ sealed class RemoteConnector
     {
         string? password = Store.GetPassword(profile);
         bool asked = false;
-        // With a key, the first attempt goes without asking, as the key may need no passphrase.
+        // With a key, attempts go without asking until the key turns out to need a passphrase.
         bool tryWithout = profile.UsesKey;
 
         // Each trust confirmation or re-prompt uses one round. After four rounds the method gives
@@ -494,10 +494,6 @@ sealed class RemoteConnector
                     }
                 }
             }
-            // Only the very first round may skip the prompt. From here on, a null password always
-            // leads to asking.
-            tryWithout = false;
-
             report("Verbinde mit " + profile.Host + " …");
             try
             {
@@ -539,6 +535,7 @@ sealed class RemoteConnector
                 report(ex.Message);
                 // A null password makes the next round show the passphrase prompt.
                 password = null;
+                tryWithout = false;
             }
             catch (Exception ex)
             {
