@@ -102,7 +102,7 @@ internal sealed class LocalServer : IDisposable
             info.ArgumentList.Add("-c");
             info.ArgumentList.Add("echo \"$DBUS_SESSION_BUS_ADDRESS\"; printf test | gnome-keyring-daemon --unlock --components=secrets >/dev/null; read _");
             info.Environment["XDG_DATA_HOME"] = Path.Combine(folder, "data");
-            info.Environment["XDG_RUNTIME_DIR"] = Directory.CreateDirectory(Path.Combine(folder, "run"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute).FullName;
+            info.Environment["XDG_RUNTIME_DIR"] = folder; // private (0700) like a real runtime folder
         }));
         var before = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
         // Closing the script's input ends the session; the bus and the keyring daemon go with it.
