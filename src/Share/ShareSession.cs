@@ -122,6 +122,9 @@ internal sealed class ShareSession
 
     internal static string FormatViewKey(string key) => FormatRoom(key);
 
+    /// <summary>The ASCII digits of what was typed, e.g. to count a PIN without its spaces.</summary>
+    internal static List<char> Digits(string? text) => [.. (text ?? "").Where(char.IsAsciiDigit)];
+
     public event Action? Changed;
     public event Action<string>? Ended;
 
