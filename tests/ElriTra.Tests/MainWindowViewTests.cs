@@ -1,0 +1,98 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AvaloniaEdit;
+
+namespace ElriTra.Tests;
+
+public sealed class MainWindowViewTests
+{
+    [AvaloniaFact]
+    public void FindNextSelectsTheNextHitAndReplaceAllChangesEveryDocument()
+    {
+        using var temp = new TempFolder();
+        File.WriteAllText(temp.File("a.txt"), "Foo und foo");
+        File.WriteAllText(temp.File("b.txt"), "noch ein foo");
+        var window = WindowHarness.Open(temp.File("state"), temp.File("a.txt"), temp.File("b.txt"));
+        var search = window.Field<SearchWindow>("searchWindow");
+        window.Field<TabControl>("tabs").SelectedIndex = 0;
+        window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control);
+        search.FindText.Text = "foo";
+
+        search.ButtonOf("Weitersuchen").Press();
+        var first = (window.Current().Editor.SelectionStart, window.Current().Name);
+        search.ButtonOf("Weitersuchen").Press();
+        var second = window.Current().Editor.SelectionStart;
+        search.MatchCase.IsChecked = true;
+        search.ReplaceText.Text = "bar";
+        search.AllDocuments.IsChecked = true;
+        search.ButtonOf("Alle ersetzen").Press();
+
+        Assert.Equal((0, "a.txt"), first);
+        Assert.Equal(8, second);
+        Assert.Equal(["Foo und bar", "noch ein bar"], window.Field<List<Document>>("documents").Select(d => d.Editor.Text));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ASavedFilesOldVersionIsListedAndComparedWithTheFile()
+    {
+        using var temp = new TempFolder();
+        var file = temp.File("brief.txt");
+        File.WriteAllText(file, "Hallo\nWelt\n");
+        var window = WindowHarness.Open(temp.File("state"), file);
+        window.Focused().Document.Replace(6, 4, "Erde");
+        window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+
+        var history = window.ShowHistoryForCheck();
+        var list = history.GetVisualDescendants().OfType<ListBox>().Single();
+        list.SelectedIndex = 0;
+        history.ButtonOf("Vergleichen").Press();
+
+        var panes = window.GetVisualDescendants().OfType<TextEditor>().Where(e => e.IsEffectivelyVisible && e.Height is double.NaN).ToList();
+        Assert.Equal(["Hallo\nWelt\n", "Hallo\nErde\n"], panes.Take(2).Select(e => e.Text));
+        history.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ComparingTwoDocumentsShowsTheirDifferencesAndAnEditOnTheRightChangesThatDocument()
+    {
+        using var temp = new TempFolder();
+        File.WriteAllText(temp.File("a.txt"), "eins\nzwei\ndrei");
+        File.WriteAllText(temp.File("b.txt"), "eins\ndrei");
+        var window = WindowHarness.Open(temp.File("state"), temp.File("a.txt"), temp.File("b.txt"));
+
+        await window.CompareFirstTwo(1, null, null);
+        var panes = window.GetVisualDescendants().OfType<TextEditor>().Where(e => e.IsEffectivelyVisible && e.Height is double.NaN).ToList();
+        Assert.Equal(["eins\nzwei\ndrei", "eins\n\ndrei"], panes.Select(e => e.Text));
+
+        panes[1].Document.Insert(5, "ZWEI");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("eins\nZWEI\ndrei", window.Field<List<Document>>("documents")[1].Editor.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AFileChangedOnDiskOffersReloadAndReloadShowsTheNewText()
+    {
+        using var temp = new TempFolder();
+        var file = temp.File("log.txt");
+        File.WriteAllText(file, "alt");
+        var window = WindowHarness.Open(temp.File("state"), file);
+        File.WriteAllText(file, "neu von außen");
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(1));
+
+        window.Call("CheckExternalChanges");
+        var banner = window.Field<Border>("externalBanner");
+        Assert.True(banner.IsVisible);
+        banner.ButtonOf("Neu laden").Press();
+
+        Assert.Equal(("neu von außen", false, false), (window.Current().Editor.Text, window.Current().Dirty, banner.IsVisible));
+        window.Close();
+    }
+}
