@@ -19,11 +19,11 @@ namespace ElriTra;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class ha
+    private sealed partial class ShareDialog
     {
         internal async void JoinClicked(object? sender, RoutedEventArgs e)
         {
-            string? link = bct();
+            string? link = ReadName();
             if (link == null)
             {
                 return;
@@ -31,63 +31,63 @@ public sealed partial class MainWindow : Window
             string? room = ShareSession.NormalizeRoom(roomBox.Text ?? "");
             if (room == null)
             {
-                bcs(false, "Bitte die Nummer eingeben (4 bis 12 Ziffern), z. B. 123 456 789.", true);
+                SetStatus(false, "Bitte die Nummer eingeben (4 bis 12 Ziffern), z. B. 123 456 789.", true);
                 roomBox.Focus();
                 return;
             }
             string pin = (joinPinBox.Text ?? "").Trim();
             if (pin.Length > 0 && !ShareSession.IsPin(pin))
             {
-                bcs(false, "Die PIN besteht aus 4 bis 12 Ziffern.", true);
+                SetStatus(false, "Die PIN besteht aus 4 bis 12 Ziffern.", true);
                 joinPinBox.Focus();
                 joinPinBox.SelectAll();
                 return;
             }
             // Joining a room that is already open in a tab just switches to that tab instead of
             // opening a second connection to the same room.
-            Document? existing = bck.documents.FirstOrDefault(x => x.Share?.RoomId == room);
+            Document? existing = window.documents.FirstOrDefault(x => x.Share?.RoomId == room);
             if (existing != null)
             {
-                bck.CloseSharePanel();
-                bck.tabs.SelectedItem = existing.Tab;
+                window.CloseSharePanel();
+                window.tabs.SelectedItem = existing.Tab;
                 return;
             }
-            using CancellationTokenSource cancel = bck.shareConnecting = new CancellationTokenSource();
-            bcs(true, "Verbinde mit dem Teilen-Server …", false);
+            using CancellationTokenSource cancel = window.shareConnecting = new CancellationTokenSource();
+            SetStatus(true, "Verbinde mit dem Teilen-Server …", false);
             try
             {
                 ShareSession.JoinResult result = await ShareSession.JoinAsync(room, link, null, cancel.Token, pin);
-                bck.SaveShareName(link);
-                bck.OpenJoined(result);
-                bck.CloseSharePanel();
-                bck.messageStatus.Text = "Geteiltem Dokument " + ShareSession.FormatRoom(result.Session.RoomId) + " beigetreten";
+                window.SaveShareName(link);
+                window.OpenJoined(result);
+                window.CloseSharePanel();
+                window.messageStatus.Text = "Geteiltem Dokument " + ShareSession.FormatRoom(result.Session.RoomId) + " beigetreten";
             }
             catch (OperationCanceledException)
             {
             }
             catch (ShareException ex)
             {
-                bcs(false, ex.Message, true);
+                SetStatus(false, ex.Message, true);
             }
             finally
             {
                 // Another connect attempt may have replaced shareConnecting with its own source
                 // meanwhile; only clear the field if it still holds this call's source, so a newer
                 // attempt stays cancellable.
-                if (bck.shareConnecting == cancel)
+                if (window.shareConnecting == cancel)
                 {
-                    bck.shareConnecting = null;
+                    window.shareConnecting = null;
                 }
             }
         }
 
         internal async void ShareClicked(object? sender, RoutedEventArgs e)
         {
-            if (d == null)
+            if (document == null)
             {
                 return;
             }
-            string? link = bct();
+            string? link = ReadName();
             if (link == null)
             {
                 return;
@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
             string? text = ShareSession.NormalizeRoom(shareRoomBox.Text ?? "");
             if (text == null)
             {
-                bcs(false, "Die Nummer muss aus 4 bis 12 Ziffern bestehen (Leerzeichen dazwischen sind erlaubt).", true);
+                SetStatus(false, "Die Nummer muss aus 4 bis 12 Ziffern bestehen (Leerzeichen dazwischen sind erlaubt).", true);
                 shareRoomBox.Focus();
                 shareRoomBox.SelectAll();
                 return;
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
             // together with a valid PIN.
             if (text2.Length == 0 && text.Length < 9 || text2.Length > 0 && !ShareSession.IsPin(text2))
             {
-                bcs(false, (text2.Length == 0) ? "Eigene Nummern mit weniger als 9 Ziffern brauchen eine PIN (4 bis 12 Ziffern) – sonst sind sie zu leicht zu erraten." : "Die PIN besteht aus 4 bis 12 Ziffern.", true);
+                SetStatus(false, (text2.Length == 0) ? "Eigene Nummern mit weniger als 9 Ziffern brauchen eine PIN (4 bis 12 Ziffern) – sonst sind sie zu leicht zu erraten." : "Die PIN besteht aus 4 bis 12 Ziffern.", true);
                 sharePinBox.Focus();
                 sharePinBox.SelectAll();
                 return;
@@ -117,28 +117,28 @@ public sealed partial class MainWindow : Window
                 text3 = ShareSession.NormalizeViewKey(shareKeyBox.Text ?? "");
                 if (text3 == null)
                 {
-                    bcs(false, "Der Code fürs Mitlesen besteht aus 4 bis 12 Ziffern.", true);
+                    SetStatus(false, "Der Code fürs Mitlesen besteht aus 4 bis 12 Ziffern.", true);
                     shareKeyBox.Focus();
                     shareKeyBox.SelectAll();
                     return;
                 }
             }
-            using CancellationTokenSource cancel = bck.shareConnecting = new CancellationTokenSource();
-            bcs(true, "Verbinde mit dem Teilen-Server …", false);
+            using CancellationTokenSource cancel = window.shareConnecting = new CancellationTokenSource();
+            SetStatus(true, "Verbinde mit dem Teilen-Server …", false);
             try
             {
-                ShareSession result = await ShareSession.CreateAsync(d.Primary, link, d.Name, d.EditorLanguage, null, cancel.Token, text, allowWeb.IsChecked == true, text2, text3);
-                bck.SaveShareName(link);
-                bck.BindShare(d, result);
-                bck.messageStatus.Text = "Geteilt unter " + ShareSession.FormatRoom(result.RoomId);
-                bck.CloseSharePanel();
+                ShareSession result = await ShareSession.CreateAsync(document.Primary, link, document.Name, document.EditorLanguage, null, cancel.Token, text, allowWeb.IsChecked == true, text2, text3);
+                window.SaveShareName(link);
+                window.BindShare(document, result);
+                window.messageStatus.Text = "Geteilt unter " + ShareSession.FormatRoom(result.RoomId);
+                window.CloseSharePanel();
             }
             catch (OperationCanceledException)
             {
             }
             catch (ShareException ex)
             {
-                bcs(false, ex.Message, true);
+                SetStatus(false, ex.Message, true);
                 // Server error codes decide which field gets focus so the user can correct the
                 // value the server rejected; unknown codes only show the message.
                 switch (ex.Code)
@@ -161,9 +161,9 @@ public sealed partial class MainWindow : Window
             }
             finally
             {
-                if (bck.shareConnecting == cancel)
+                if (window.shareConnecting == cancel)
                 {
-                    bck.shareConnecting = null;
+                    window.shareConnecting = null;
                 }
             }
         }
