@@ -77,7 +77,7 @@ public sealed partial class MainWindow
     private CancellationTokenSource? shareConnecting;
     private string? shareKeyDraft;
 
-    private readonly Border aiChatHost = new() { IsVisible = false, Width = 420 };
+    private readonly Border aiChatHost = new() { IsVisible = false, Width = 520 };
     private readonly Border smartQuestionHost = new() { IsVisible = false, Background = new SolidColorBrush(Color.FromArgb(0x60, 0x20, 0x30, 0x40)), Padding = new Thickness(40) };
     private readonly TextBlock smartQuestion = new() { FontSize = 17, TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock smartListening = new();
@@ -276,6 +276,7 @@ public sealed partial class MainWindow
     {
         EditorLinks.Attach(editor);
         EditorAutoClosing.Attach(editor, () => d.EditorLanguage);
+        editor.ContextMenu = EditorMenu(editor);
         editor.AddHandler(KeyDownEvent, Editor_KeyDown, RoutingStrategies.Tunnel);
         editor.TextArea.Caret.PositionChanged += (_, _) =>
         {

@@ -10,10 +10,6 @@ namespace ElriTra;
 // OCR and webcam" (issue 12) own; they throw until those issues are done.
 public sealed partial class MainWindow
 {
-    private CancellationTokenSource? dictationAbort;
-    private bool dictationConnecting;
-    private TaskCompletionSource? dictationStop;
-
     private static Style StateStyle(Func<Selector?, Selector> selector, IBrush background, IBrush border, BoxShadows shadow) => throw new NotImplementedException("issue 11");
     private static void SetAccessibilityHelp(Control control, string help) => throw new NotImplementedException("issue 11");
     private void SelectMode(bool starting) => throw new NotImplementedException("issue 11");
@@ -23,15 +19,4 @@ public sealed partial class MainWindow
     private Task ApplyViewKeyAsync(ShareSession share, TextBox keyBox) => throw new NotImplementedException("issue 11");
     private void HideSharePanel() => throw new NotImplementedException("issue 11");
     private void PulseShareTabs() => throw new NotImplementedException("issue 11");
-
-    private void ToggleDictation(Control? target) => throw new NotImplementedException("issue 12");
-    private void RequestDictationStop(bool discard) => throw new NotImplementedException("issue 12");
-    private Task StopDictationAsync() => throw new NotImplementedException("issue 12");
-    private Task RecognizeAndInsertOcrAsync(TextEditor editor, byte[] png, string source) => throw new NotImplementedException("issue 12");
-    private Task ShowOcrErrorAsync(Exception error) => throw new NotImplementedException("issue 12");
-    private Task CaptureWebcamAsync() => throw new NotImplementedException("issue 12");
-    private void CompleteSmartQuestion() => throw new NotImplementedException("issue 12");
-    private Task ToggleListeningAsync() => throw new NotImplementedException("issue 12");
-    private void HideSmartQuestionPanel() => throw new NotImplementedException("issue 12");
-    internal Task RunAiAndClipboardCheckAsync(bool clipboard, bool chat, bool spelling) => throw new NotImplementedException("issue 12");
 }

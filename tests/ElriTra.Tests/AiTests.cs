@@ -94,7 +94,7 @@ public sealed class AiTests(OpenAiStandIn standIn) : IClassFixture<OpenAiStandIn
     }
 
     /// <summary>PCM16 at 24 kHz in the stand-in's tone code: 60 ms per character, 700 ms of silence after each utterance.</summary>
-    private static byte[] Speech(params string[] utterances)
+    internal static byte[] Speech(params string[] utterances)
     {
         var samples = new List<short>();
         foreach (var utterance in utterances)
