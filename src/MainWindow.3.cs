@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
     }
     // Run once so the note is correct before the first edit.
     refreshPinNote();
-    shareRoomBox.TextChanged += (_, _) => refreshPinNote();
+    sharePinBox.TextChanged += (_, _) => refreshPinNote();
     startPanel.Children.Add(LabeledRow("PIN", sharePinBox, sharePinLabel));
 
     // Mitlesen im Browser, nur lesend. Standardmäßig aus.
@@ -341,16 +341,23 @@ public sealed partial class MainWindow : Window
       Margin = new Thickness(0, 14, 0, 0), MinHeight = 18 };
     panel.Children.Add(status);
 
-    SelectMode(starting: !canShare);
+    // The panel's handlers and state live in ShareDialog.
+    var dialog = new ShareDialog
+    {
+      shareRoomBox = shareRoomBox, sharePinLabel = sharePinLabel, shareKeyRow = shareKeyRow, allowWeb = allowWeb,
+      shareKeyBox = shareKeyBox, startTab = startTab, joinTab = joinTab, modeContent = modeContent,
+      joinPanel = joinPanel, startPanel = startPanel, startButton = startButton, canShare = canShare,
+      joinButton = joinButton, roomBox = roomBox, newNumber = newNumber, sharePinBox = sharePinBox,
+      nameBox = nameBox, joinPinBox = joinPinBox, status = status, document = d!, window = this
+    };
+    dialog.ShowMode(join: !canShare, focus: false);
 
-    startTab.Click  += (_, _) => SelectMode(starting: true);
-    joinTab.Click   += (_, _) => SelectMode(starting: false);
+    startTab.Click  += dialog.StartTabClicked;
+    joinTab.Click   += dialog.JoinTabClicked;
     // d is not null whenever this button can be clicked, because the button is only enabled when
     // canShare holds, and canShare requires d.
-    startButton.Click += (_, _) => _ = StartFromPanel(d!);
-    // The task is discarded on purpose. Connect reports its own outcome, and the click handler
-    // returns at once. A null PIN becomes "" so an empty PIN box means no PIN.
-    joinButton.Click  += (_, _) => _ = Connect(roomBox.Text, joinPinBox.Text ?? "");
+    startButton.Click += dialog.ShareClicked;
+    joinButton.Click  += dialog.JoinClicked;
     // Fokus erst nach dem Einhängen des Panels setzen.
     Dispatcher.UIThread.Post(() => (canShare ? shareRoomBox : roomBox).Focus());
     return Card(panel);

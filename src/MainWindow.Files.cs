@@ -86,6 +86,8 @@ public sealed partial class MainWindow
     {
         foreach (var file in files.Where(File.Exists))
             OpenFile(file, true);
+        foreach (var url in files.Select(RemoteUrl.TryParse).OfType<RemoteUrl>())
+            _ = OpenRemoteUrlAsync(url);
         Activate();
     }
 

@@ -88,6 +88,13 @@ public sealed partial class MainWindow
             case (KeyModifiers.Control, Key.V):
                 _ = PasteAsync(editor);
                 break;
+            // A shared document's own undo is off: the session undoes only this user's edits.
+            case (KeyModifiers.Control, Key.Z) when documents.Find(d => d.Views.Contains(editor))?.Share is { } share:
+                share.Undo();
+                break;
+            case (KeyModifiers.Control, Key.Y) when documents.Find(d => d.Views.Contains(editor))?.Share is { } share:
+                share.Redo();
+                break;
             case (KeyModifiers.Alt, Key.Left or Key.Right) when editor.TextArea.Selection is RectangleSelection box:
                 EditorRectangle.Move(editor, box, e.Key == Key.Left ? -1 : 1);
                 break;

@@ -14,16 +14,6 @@ public sealed partial class MainWindow
     private bool dictationConnecting;
     private TaskCompletionSource? dictationStop;
 
-    private static Style StateStyle(Func<Selector?, Selector> selector, IBrush background, IBrush border, BoxShadows shadow) => throw new NotImplementedException("issue 11");
-    private static void SetAccessibilityHelp(Control control, string help) => throw new NotImplementedException("issue 11");
-    private void SelectMode(bool starting) => throw new NotImplementedException("issue 11");
-    private Task StartFromPanel(Document d) => throw new NotImplementedException("issue 11");
-    private Task Connect(string? room, string pin) => throw new NotImplementedException("issue 11");
-    private Task SetWebViewersAllowedAsync(ShareSession share, bool allowed) => throw new NotImplementedException("issue 11");
-    private Task ApplyViewKeyAsync(ShareSession share, TextBox keyBox) => throw new NotImplementedException("issue 11");
-    private void HideSharePanel() => throw new NotImplementedException("issue 11");
-    private void PulseShareTabs() => throw new NotImplementedException("issue 11");
-
     private void ToggleDictation(Control? target) => throw new NotImplementedException("issue 12");
     private void RequestDictationStop(bool discard) => throw new NotImplementedException("issue 12");
     private Task StopDictationAsync() => throw new NotImplementedException("issue 12");

@@ -1,8 +1,12 @@
 using System.Linq;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using ElriTra.Share;
 
@@ -10,6 +14,52 @@ namespace ElriTra;
 
 public sealed partial class MainWindow
 {
+	/// <summary>One state of a mode button (see <see cref="ModeButton"/>): the fill, edge and shadow its template shows.</summary>
+	private static Style StateStyle(Func<Selector?, Selector> selector, IBrush background, IBrush border, BoxShadows shadow) =>
+		new(x => selector(x.OfType<ToggleButton>()).Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
+		{
+			Setters =
+			{
+				new Setter(ContentPresenter.BackgroundProperty, background),
+				new Setter(ContentPresenter.BorderBrushProperty, border),
+				new Setter(ContentPresenter.BoxShadowProperty, shadow),
+				// The text keeps the button's own colour; the theme would turn it white when checked.
+				new Setter(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty)),
+			},
+		};
+
+	/// <summary>The longer description a screen reader gives for a control.</summary>
+	private static void SetAccessibilityHelp(Control control, string help) => AutomationProperties.SetHelpText(control, help);
+
+	private Task SetWebViewersAllowedAsync(ShareSession share, bool allowed)
+	{
+		// Toggling web viewers drops any unsaved code draft; turning them on uses a fresh random view code.
+		shareKeyDraft = null;
+		share.SetWebViewers(allowed, allowed ? ShareSession.RandomViewKey() : null);
+		return Task.CompletedTask;
+	}
+
+	private Task ApplyViewKeyAsync(ShareSession share, TextBox keyBox)
+	{
+		if (ShareSession.NormalizeViewKey(keyBox.Text ?? "") is { } key)
+		{
+			shareKeyDraft = null;
+			share.SetWebViewers(true, key);
+		}
+		return Task.CompletedTask;
+	}
+
+	/// <summary>The share pulse timer's step: shared tabs in the background fade in and out, one breath every two seconds.</summary>
+	private void PulseShareTabs()
+	{
+		double phase = Environment.TickCount64 % 2000 / 2000.0;
+		var alpha = (byte)(0x60 * (1 - Math.Cos(phase * 2 * Math.PI)) / 2);
+		// UpdateSharePulses gives exactly the pulsing tabs a brush of their own.
+		foreach (var d in documents)
+			if (d.Tab.Header is Panel { Background: SolidColorBrush brush })
+				brush.Color = Color.FromArgb(alpha, 0x25, 0x4A, 0x70);
+	}
+
 	sealed partial class ShareDialog
 	{
 		public TextBox shareRoomBox;
@@ -132,6 +182,248 @@ public sealed partial class MainWindow
 			}
 
 			roomBox.Focus();
+		}
+
+		internal async void JoinClicked(object? sender, RoutedEventArgs e)
+		{
+			string? link = ReadName();
+			if (link == null)
+			{
+				return;
+			}
+			string? room = ShareSession.NormalizeRoom(roomBox.Text ?? "");
+			if (room == null)
+			{
+				SetStatus(false, "Bitte die Nummer eingeben (4 bis 12 Ziffern), z. B. 123 456 789.", true);
+				roomBox.Focus();
+				return;
+			}
+			string pin = (joinPinBox.Text ?? "").Trim();
+			if (pin.Length > 0 && !ShareSession.IsPin(pin))
+			{
+				SetStatus(false, "Die PIN besteht aus 4 bis 12 Ziffern.", true);
+				joinPinBox.Focus();
+				joinPinBox.SelectAll();
+				return;
+			}
+			// Joining a room that is already open in a tab just switches to that tab instead of
+			// opening a second connection to the same room.
+			Document? existing = window.documents.FirstOrDefault(x => x.Share?.RoomId == room);
+			if (existing != null)
+			{
+				window.CloseSharePanel();
+				window.tabs.SelectedItem = existing.Tab;
+				return;
+			}
+			using CancellationTokenSource cancel = window.shareConnecting = new CancellationTokenSource();
+			SetStatus(true, "Verbinde mit dem Teilen-Server …", false);
+			try
+			{
+				ShareSession.JoinResult result = await ShareSession.JoinAsync(room, link, null, cancel.Token, pin);
+				window.SaveShareName(link);
+				window.OpenJoined(result);
+				window.CloseSharePanel();
+				window.messageStatus.Text = "Geteiltem Dokument " + ShareSession.FormatRoom(result.Session.RoomId) + " beigetreten";
+			}
+			catch (OperationCanceledException)
+			{
+			}
+			catch (ShareException ex)
+			{
+				SetStatus(false, ex.Message, true);
+			}
+			finally
+			{
+				// Another connect attempt may have replaced shareConnecting with its own source
+				// meanwhile; only clear the field if it still holds this call's source, so a newer
+				// attempt stays cancellable.
+				if (window.shareConnecting == cancel)
+				{
+					window.shareConnecting = null;
+				}
+			}
+		}
+
+		internal async void ShareClicked(object? sender, RoutedEventArgs e)
+		{
+			if (document == null)
+			{
+				return;
+			}
+			string? link = ReadName();
+			if (link == null)
+			{
+				return;
+			}
+			string? text = ShareSession.NormalizeRoom(shareRoomBox.Text ?? "");
+			if (text == null)
+			{
+				SetStatus(false, "Die Nummer muss aus 4 bis 12 Ziffern bestehen (Leerzeichen dazwischen sind erlaubt).", true);
+				shareRoomBox.Focus();
+				shareRoomBox.SelectAll();
+				return;
+			}
+			string text2 = (sharePinBox.Text ?? "").Trim();
+			// A PIN is required whenever the room number has fewer than 9 digits; with a PIN
+			// present, only its format is checked, so a short number such as 1234 passes only
+			// together with a valid PIN.
+			if (text2.Length == 0 && text.Length < 9 || text2.Length > 0 && !ShareSession.IsPin(text2))
+			{
+				SetStatus(false, (text2.Length == 0) ? "Eigene Nummern mit weniger als 9 Ziffern brauchen eine PIN (4 bis 12 Ziffern) – sonst sind sie zu leicht zu erraten." : "Die PIN besteht aus 4 bis 12 Ziffern.", true);
+				sharePinBox.Focus();
+				sharePinBox.SelectAll();
+				return;
+			}
+			string? text3 = null;
+			if (allowWeb.IsChecked == true)
+			{
+				text3 = ShareSession.NormalizeViewKey(shareKeyBox.Text ?? "");
+				if (text3 == null)
+				{
+					SetStatus(false, "Der Code fürs Mitlesen besteht aus 4 bis 12 Ziffern.", true);
+					shareKeyBox.Focus();
+					shareKeyBox.SelectAll();
+					return;
+				}
+			}
+			using CancellationTokenSource cancel = window.shareConnecting = new CancellationTokenSource();
+			SetStatus(true, "Verbinde mit dem Teilen-Server …", false);
+			try
+			{
+				ShareSession result = await ShareSession.CreateAsync(document.Primary, link, document.Name, document.EditorLanguage, null, cancel.Token, text, allowWeb.IsChecked == true, text2, text3);
+				window.SaveShareName(link);
+				window.BindShare(document, result);
+				window.messageStatus.Text = "Geteilt unter " + ShareSession.FormatRoom(result.RoomId);
+				window.CloseSharePanel();
+			}
+			catch (OperationCanceledException)
+			{
+			}
+			catch (ShareException ex)
+			{
+				SetStatus(false, ex.Message, true);
+				// Server error codes decide which field gets focus so the user can correct the
+				// value the server rejected; unknown codes only show the message.
+				switch (ex.Code)
+				{
+					case "room-taken":
+					case "bad-room":
+						shareRoomBox.Focus();
+						shareRoomBox.SelectAll();
+						break;
+					case "pin-required":
+					case "bad-pin":
+						sharePinBox.Focus();
+						sharePinBox.SelectAll();
+						break;
+					case "bad-key":
+						shareKeyBox.Focus();
+						shareKeyBox.SelectAll();
+						break;
+				}
+			}
+			finally
+			{
+				if (window.shareConnecting == cancel)
+				{
+					window.shareConnecting = null;
+				}
+			}
+		}
+	}
+
+	private sealed class SharePanelState
+	{
+		public MainWindow owner;
+		public ShareSession share;
+		public Button copy;
+		public Button stop;
+
+		internal async void CopyRoomClicked(object? sender, RoutedEventArgs e)
+		{
+			// The room is copied in its display format, not as the raw id.
+			await this.owner.CopyText(ShareSession.FormatRoom(this.share.RoomId), this.copy);
+		}
+
+		internal async void StopClicked(object? sender, RoutedEventArgs e)
+		{
+			// Disabled first so a second click cannot end or leave the session twice while the
+			// first call is pending.
+			this.stop.IsEnabled = false;
+			// The owner ends the shared room; any other participant only leaves it.
+			if (this.share.IsOwner)
+			{
+				await this.share.EndAsync();
+			}
+			else
+			{
+				await this.share.LeaveAsync();
+			}
+			this.owner.CloseSharePanel();
+		}
+
+		internal void FocusCopy()
+		{
+			this.copy.Focus();
+		}
+	}
+
+	private sealed class WebViewerToggle
+	{
+		public CheckBox allowWeb;
+		public SharePanelState panel;
+
+		internal void AllowWebChanged(object? sender, RoutedEventArgs e)
+		{
+			// Toggling web viewers drops any unsaved code draft; turning them on uses a fresh
+			// random view code, turning them off passes null.
+			this.panel.owner.shareKeyDraft = null;
+			this.panel.share.SetWebViewers(this.allowWeb.IsChecked == true, (this.allowWeb.IsChecked != true) ? null : ShareSession.RandomViewKey());
+		}
+	}
+
+	private sealed class ShareLinkCopy
+	{
+		public string link;
+		public Button copyLink;
+		public SharePanelState panel;
+
+		internal async void CopyLinkClicked(object? sender, RoutedEventArgs e)
+		{
+			await this.panel.owner.CopyText(this.link, this.copyLink);
+		}
+	}
+
+	private sealed class ViewKeyEditor
+	{
+		public Button apply;
+		public TextBox keyBox;
+		public ShareLinkCopy linkScope;
+
+		internal void UpdateApply()
+		{
+			Button button = this.apply;
+			string? text = ShareSession.NormalizeViewKey(this.keyBox.Text ?? "");
+			// Apply is enabled only for a well-formed code that differs from the one now in use.
+			button.IsEnabled = text != null && text != this.linkScope.panel.share.WebViewerKey;
+		}
+
+		internal void KeyChanged(object? sender, TextChangedEventArgs e)
+		{
+			// The draft is kept only while the box differs from the active code, so typing the
+			// current code back clears it.
+			this.linkScope.panel.owner.shareKeyDraft = ((this.keyBox.Text == this.linkScope.panel.share.WebViewerKey) ? null : this.keyBox.Text);
+			this.UpdateApply();
+		}
+
+		internal void ApplyClicked(object? sender, RoutedEventArgs e)
+		{
+			string? text = ShareSession.NormalizeViewKey(this.keyBox.Text ?? "");
+			if (text != null)
+			{
+				this.linkScope.panel.owner.shareKeyDraft = null;
+				this.linkScope.panel.share.SetWebViewers(true, text);
+			}
 		}
 	}
 }

@@ -75,6 +75,8 @@ public sealed partial class MainWindow : Window
         // Paths from the command line are opened after the restored session, and paths that do not
         // exist are skipped without notice.
         foreach (var path in args.Where(File.Exists)) OpenFile(path, true);
+        // Server addresses open once the window is shown, since connecting may ask for a password.
+        foreach (var url in args.Select(RemoteUrl.TryParse).OfType<RemoteUrl>()) Opened += async (_, _) => await OpenRemoteUrlAsync(url);
         // The window always ends up with at least one document.
         if (documents.Count == 0) NewDocument();
         sessionTimer.Tick += async (_,_) => await SaveSessionInBackground(); sessionTimer.Start();

@@ -104,10 +104,10 @@ public sealed partial class MainWindow : Window
                     VerticalAlignment = VerticalAlignment.Center,
                 };
 
-                // The apply button needs 4 to 6 characters that differ from the key in force. For
-                // example, "12345" against a current "1234" enables it, while "123" or the same
-                // "1234" does not. The text is assumed non-null here.
-                void refreshApply() => apply.IsEnabled = keyBox.Text!.Length is >= 4 and <= 6 && keyBox.Text != share.WebViewerKey;
+                // The apply button needs a valid code (4 to 12 digits) that differs from the key in
+                // force. For example, "12345" against a current "1234" enables it, while "123" or the
+                // same "1234" does not.
+                void refreshApply() => apply.IsEnabled = ShareSession.NormalizeViewKey(keyBox.Text ?? "") is { } key && key != share.WebViewerKey;
 
                 refreshApply();
                 keyBox.TextChanged += (_, _) =>
@@ -191,16 +191,8 @@ public sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new(0, 18, 0, 0),
         };
-        stop.Click += async (_, _) =>
-        {
-            if (await ConfirmCloseShareAsync(d))
-            {
-                HideSharePanel();
-                // The panel is hidden before the status is refreshed, so the status shows the
-                // document as a plain local one.
-                UpdateStatus();     // the document lives on as a plain local one
-            }
-        };
+        // The owner ends the session for everyone, a guest leaves it; the document lives on as a plain local one.
+        stop.Click += new SharePanelState { owner = this, share = share, copy = copy, stop = stop }.StopClicked;
 
         panel.Children.Add(stop);
 
