@@ -1,8 +1,12 @@
 using System.Linq;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using ElriTra.Share;
 
@@ -10,6 +14,34 @@ namespace ElriTra;
 
 public sealed partial class MainWindow
 {
+	/// <summary>One state of a mode button (see <see cref="ModeButton"/>): the fill, edge and shadow its template shows.</summary>
+	private static Style StateStyle(Func<Selector?, Selector> selector, IBrush background, IBrush border, BoxShadows shadow) =>
+		new(x => selector(x.OfType<ToggleButton>()).Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
+		{
+			Setters =
+			{
+				new Setter(ContentPresenter.BackgroundProperty, background),
+				new Setter(ContentPresenter.BorderBrushProperty, border),
+				new Setter(ContentPresenter.BoxShadowProperty, shadow),
+				// The text keeps the button's own colour; the theme would turn it white when checked.
+				new Setter(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty)),
+			},
+		};
+
+	/// <summary>The longer description a screen reader gives for a control.</summary>
+	private static void SetAccessibilityHelp(Control control, string help) => AutomationProperties.SetHelpText(control, help);
+
+	/// <summary>The share pulse timer's step: shared tabs in the background fade in and out, one breath every two seconds.</summary>
+	private void PulseShareTabs()
+	{
+		double phase = Environment.TickCount64 % 2000 / 2000.0;
+		var alpha = (byte)(0x60 * (1 - Math.Cos(phase * 2 * Math.PI)) / 2);
+		// UpdateSharePulses gives exactly the pulsing tabs a brush of their own.
+		foreach (var d in documents)
+			if (d.Tab.Header is Panel { Background: SolidColorBrush brush })
+				brush.Color = Color.FromArgb(alpha, 0x25, 0x4A, 0x70);
+	}
+
 	sealed partial class ShareDialog
 	{
 		public TextBox shareRoomBox;

@@ -45,6 +45,8 @@ public sealed partial class MainWindow : Window
             if (GetTopLevel(this)?.Clipboard is { } clipboard)
                 await clipboard.SetTextAsync(ShareSession.FormatRoom(share.RoomId));
         };
+        // The panel's handlers for the browser view and for stopping live in SharePanelState and its helpers.
+        SharePanelState state = new() { owner = this, share = share, copy = copy };
 
         DockPanel room = new() { Margin = new(0, 0, 0, 10) };
         DockPanel.SetDock(copy, Dock.Right);
@@ -76,7 +78,7 @@ public sealed partial class MainWindow : Window
                 IsChecked = share.WebViewersAllowed,
             };
             ToolTip.SetTip(allowWeb, "Ausschalten trennt alle, die gerade im Browser mitlesen.");
-            allowWeb.Click += async (_, _) => await SetWebViewersAllowedAsync(share, allowWeb.IsChecked == true);
+            allowWeb.Click += new WebViewerToggle { allowWeb = allowWeb, panel = state }.AllowWebChanged;
             panel.Children.Add(allowWeb);
         }
         else
@@ -104,10 +106,10 @@ public sealed partial class MainWindow : Window
                     VerticalAlignment = VerticalAlignment.Center,
                 };
 
-                // The apply button needs 4 to 6 characters that differ from the key in force. For
-                // example, "12345" against a current "1234" enables it, while "123" or the same
-                // "1234" does not. The text is assumed non-null here.
-                void refreshApply() => apply.IsEnabled = keyBox.Text!.Length is >= 4 and <= 6 && keyBox.Text != share.WebViewerKey;
+                // The apply button needs a valid code (4 to 12 digits) that differs from the key in
+                // force. For example, "12345" against a current "1234" enables it, while "123" or the
+                // same "1234" does not.
+                void refreshApply() => apply.IsEnabled = ShareSession.NormalizeViewKey(keyBox.Text ?? "") is { } key && key != share.WebViewerKey;
 
                 refreshApply();
                 keyBox.TextChanged += (_, _) =>
@@ -118,7 +120,7 @@ public sealed partial class MainWindow : Window
                     shareKeyDraft = keyBox.Text;
                     refreshApply();
                 };
-                apply.Click += async (_, _) => await ApplyViewKeyAsync(share, keyBox);
+                apply.Click += new ViewKeyEditor { apply = apply, keyBox = keyBox, linkScope = new ShareLinkCopy { panel = state } }.ApplyClicked;
 
                 panel.Children.Add(LabeledRow("Code", keyBox, apply));
             }
@@ -191,16 +193,9 @@ public sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new(0, 18, 0, 0),
         };
-        stop.Click += async (_, _) =>
-        {
-            if (await ConfirmCloseShareAsync(d))
-            {
-                HideSharePanel();
-                // The panel is hidden before the status is refreshed, so the status shows the
-                // document as a plain local one.
-                UpdateStatus();     // the document lives on as a plain local one
-            }
-        };
+        // The owner ends the session for everyone, a guest leaves it; the document lives on as a plain local one.
+        state.stop = stop;
+        stop.Click += state.StopClicked;
 
         panel.Children.Add(stop);
 
