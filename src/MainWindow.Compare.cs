@@ -42,8 +42,6 @@ public sealed partial class MainWindow
         private readonly (string Long, string Short) leftName;
         private readonly (string Long, string Short) rightName;
         private readonly DispatcherTimer refresh = new() { Interval = TimeSpan.FromMilliseconds(300) };
-        private readonly double fontSize;
-        private readonly int tabWidth;
         private IReadOnlyList<(DiffPiece Left, DiffPiece Right)> rows = [];
         private TextEditor focused;
         private int detailRow = 1;
@@ -54,16 +52,14 @@ public sealed partial class MainWindow
         internal event Action<string>? Notice;
 
         internal ComparisonView(TextDocument leftSource, string leftPath, TextDocument rightSource, string rightPath, string language,
-            bool readOnlyLeft, Action? takeRight, double fontSize, int tabWidth)
+            bool readOnlyLeft, Action? takeRight, Func<TextEditor> newPane)
         {
             this.leftSource = leftSource;
             this.rightSource = rightSource;
-            this.fontSize = fontSize;
-            this.tabWidth = tabWidth;
             leftName = (leftPath, Path.GetFileName(leftPath));
             rightName = (rightPath, Path.GetFileName(rightPath));
-            left = Pane(language, readOnlyLeft);
-            right = Pane(language, false);
+            left = Pane(newPane, language, readOnlyLeft);
+            right = Pane(newPane, language, false);
             focused = right;
             leftEditing = new CompareEditing(left, leftSource);
             rightEditing = new CompareEditing(right, rightSource);
@@ -133,19 +129,13 @@ public sealed partial class MainWindow
             Refresh();
         }
 
-        private TextEditor Pane(string language, bool readOnly)
+        private static TextEditor Pane(Func<TextEditor> create, string language, bool readOnly)
         {
-            var pane = new TextEditor
-            {
-                FontFamily = EditorAppearance.EditorFont,
-                FontSize = fontSize,
-                Background = Brushes.White,
-                IsReadOnly = readOnly,
-                HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-                VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-                SyntaxHighlighting = HighlightingManager.Instance.GetDefinition(HighlightingName(language) ?? ""),
-            };
-            pane.Options.IndentationSize = tabWidth;
+            var pane = create();
+            pane.IsReadOnly = readOnly;
+            // Projected rows include gaps, so the numbers would not be the file's line numbers.
+            pane.ShowLineNumbers = false;
+            pane.SyntaxHighlighting = HighlightingManager.Instance.GetDefinition(HighlightingName(language) ?? "");
             return pane;
         }
 
@@ -182,7 +172,7 @@ public sealed partial class MainWindow
                 return;
             detailRow = row;
             var (l, r) = rows[row - 1];
-            Detail.ShowLines(l.Text ?? "", r.Text ?? "", l.Position, r.Position, fontSize, tabWidth);
+            Detail.ShowLines(l.Text ?? "", r.Text ?? "", l.Position, r.Position, right.FontSize, right.Options.IndentationSize);
         }
 
         private void Follow(TextEditor from)
@@ -275,7 +265,7 @@ public sealed partial class MainWindow
     {
         Comparison? comparison = null;
         var view = new ComparisonView(leftSource, leftName, rightSource, rightName, language, readOnlyLeft,
-            takeRight is null ? null : () => takeRight(comparison!), fontSize, tabWidth);
+            takeRight is null ? null : () => takeRight(comparison!), CreateEditor);
         view.Notice += text => messageStatus.Text = text;
         var close = new Button { Content = "×", Padding = new Thickness(5, 0), Background = Brushes.Transparent, Focusable = false };
         var tab = new TabItem
