@@ -9,7 +9,7 @@ internal static class DiagnosticLog
     private static readonly object gate = new();
     private static StreamWriter? writer;
 
-    internal static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElriTra", "ElriTra.log");
+    internal static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ElriTra", "ElriTra.log");
 
     internal static void Write(string evt, string detail)
     {

@@ -23,7 +23,7 @@ public sealed partial class MainWindow
     private static readonly IBrush ShareBannerBackground = new SolidColorBrush(Color.FromRgb(0x25, 0x4A, 0x70));
     private static readonly FontFamily DigitsFont = EditorAppearance.EditorFont;
     /// <summary>Working copies of server files, apart from the user's own documents.</summary>
-    private static readonly string RemoteCopyRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StateFolderName, "RemoteCopies");
+    private static readonly string RemoteCopyRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), StateFolderName, "RemoteCopies");
     /// <summary>AvaloniaEdit's marker format of a rectangular selection, and Visual Studio's of a column selection.</summary>
     private static readonly string RectangleFormat = AvaloniaEdit.Editing.RectangleSelection.RectangularSelectionDataType;
     private const string ColumnSelectFormat = "MSDEVColumnSelect";
@@ -86,7 +86,7 @@ public sealed partial class MainWindow
 
     /// <summary>The window the program opens: its state lives in the user's application data.</summary>
     internal MainWindow(string[] args)
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StateFolderName), args)
+        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), StateFolderName), args)
     {
     }
 

@@ -14,7 +14,7 @@ internal static class SingleInstance
     private static FileStream? instanceLock;
     private static CancellationTokenSource? listening;
 
-    private static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElriTra");
+    private static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ElriTra");
 
     /// <summary>The pipe name follows the user and the lock's folder, so two users (or two homes) never meet.</summary>
     private static string PipeName => "ElriTra-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.UserName + "|" + Folder)), 0, 8);
