@@ -304,6 +304,8 @@ public sealed partial class MainWindow
             title.Text = d.Name + (d.Dirty ? " •" : "");
             ToolTip.SetTip(title, d.Remote?.Url.ToString() ?? d.Path ?? "Noch nicht gespeichert");
         }
+        if (((Control)d.Tab.Tag!).Parent is DockPanel { Children: [TextBlock tileTitle, ..] })
+            tileTitle.Text = d.Name;
         UpdateShareBanner(d);
     }
 

@@ -69,6 +69,8 @@ public sealed partial class MainWindow
     internal void SetLayout(WindowLayout layout)
     {
         windowLayout = layout;
+        foreach (var cell in tiles.Children.OfType<Border>())
+            ((Panel)cell.Child!).Children.Clear();
         tiles.Children.Clear();
         tiles.RowDefinitions.Clear();
         tiles.ColumnDefinitions.Clear();
@@ -101,7 +103,7 @@ public sealed partial class MainWindow
                 Margin = new Thickness(1),
                 Child = new DockPanel { Children = { title, (Control)d.Tab.Tag! } },
             };
-            cell.AddHandler(GotFocusEvent, (_, _) => tabs.SelectedItem = d.Tab);
+            cell.AddHandler(GotFocusEvent, (_, _) => tabs.SelectedItem = d.Tab, handledEventsToo: true);
             Grid.SetColumn(cell, i % columns);
             Grid.SetRow(cell, i / columns);
             tiles.Children.Add(cell);

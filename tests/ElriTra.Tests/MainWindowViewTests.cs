@@ -78,6 +78,33 @@ public sealed class MainWindowViewTests
     }
 
     [AvaloniaFact]
+    public void EveryLayoutChangeKeepsEachDocumentsTextShownAndCtrlWClosesTheTileInUse()
+    {
+        using var temp = new TempFolder();
+        string[] files = [temp.File("a.txt"), temp.File("b.txt"), temp.File("c.txt")];
+        foreach (var file in files)
+            File.WriteAllText(file, Path.GetFileName(file));
+        var window = WindowHarness.Open(temp.File("state"), files);
+        List<string> Shown() => [.. window.GetVisualDescendants().OfType<TextEditor>().Where(e => e.IsEffectivelyVisible).Select(e => e.Text)];
+
+        window.SetLayout(MainWindow.WindowLayout.Tiles);
+        window.SetLayout(MainWindow.WindowLayout.Stacked);
+        window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
+        window.Focused().Document.Insert(0, "neu");
+        window.SetLayout(MainWindow.WindowLayout.SideBySide);
+        var sideBySide = Shown();
+        window.Field<List<Document>>("documents")[1].Editor.TextArea.Focus();
+        window.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.Control);
+        window.SetLayout(MainWindow.WindowLayout.Tabs);
+        var tabs = window.Field<TabControl>("tabs");
+        var inTabs = Enumerable.Range(0, 3).Select(i => { tabs.SelectedIndex = i; Dispatcher.UIThread.RunJobs(); return Shown().Single(); }).ToList();
+
+        Assert.Equal(["a.txt", "b.txt", "c.txt", "neu"], sideBySide);
+        Assert.Equal(["a.txt", "c.txt", "neu"], inTabs);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void AFileChangedOnDiskOffersReloadAndReloadShowsTheNewText()
     {
         using var temp = new TempFolder();
