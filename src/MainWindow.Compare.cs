@@ -46,6 +46,7 @@ public sealed partial class MainWindow
         private TextEditor focused;
         private int detailRow = 1;
         private bool following;
+        private bool keepDetail;
 
         internal LineDetailPanel Detail { get; } = new();
 
@@ -103,6 +104,10 @@ public sealed partial class MainWindow
                 source.Changed += SourceChanged;
                 pane.TextArea.Caret.PositionChanged += (_, _) =>
                 {
+                    // Carets moved by a write-back from the detail row or by a refresh leave the detail rows alone; the
+                    // refresh shows the caret's row once the panes are in step.
+                    if (keepDetail)
+                        return;
                     focused = pane;
                     ShowDetail(pane.TextArea.Caret.Line);
                 };
@@ -116,7 +121,9 @@ public sealed partial class MainWindow
                 if (pane.IsReadOnly || detailRow > pane.Document.LineCount)
                     return;
                 var line = pane.Document.GetLineByNumber(detailRow);
+                keepDetail = true;
                 pane.Document.Replace(line.Offset, line.Length, text);
+                keepDetail = false;
             };
             Detail.ReturnToEditor += (isLeft, column) =>
             {
@@ -157,12 +164,14 @@ public sealed partial class MainWindow
         {
             refresh.Stop();
             rows = LineComparison.Build(leftSource.Text, rightSource.Text);
+            keepDetail = true;
             foreach (var (pane, editing, pieces) in new[] { (left, leftEditing, rows.Select(r => r.Left).ToList()), (right, rightEditing, rows.Select(r => r.Right).ToList()) })
             {
                 var caret = editing.SourceOffset(pane.CaretOffset);
                 editing.SetProjection(pieces);
                 pane.CaretOffset = editing.ProjectionOffset(caret, pieces);
             }
+            keepDetail = false;
             ShowDetail(focused.TextArea.Caret.Line);
         }
 

@@ -59,7 +59,7 @@ public sealed class MainWindowViewTests
     }
 
     [AvaloniaFact]
-    public async Task ComparingTwoDocumentsShowsTheirDifferencesAndAnEditOnTheRightChangesThatDocument()
+    public async Task ComparingTwoDocumentsShowsTheirDifferencesAndAnEditOnTheRightOrInItsDetailRowChangesThatDocument()
     {
         using var temp = new TempFolder();
         File.WriteAllText(temp.File("a.txt"), "eins\nzwei\ndrei");
@@ -72,8 +72,17 @@ public sealed class MainWindowViewTests
 
         panes[1].Document.Insert(5, "ZWEI");
         Dispatcher.UIThread.RunJobs();
+        var afterPaneEdit = window.Field<List<Document>>("documents")[1].Editor.Text;
+        panes[1].CaretOffset = panes[1].Document.TextLength;
+        var detail = window.GetVisualDescendants().OfType<LineDetailPanel>().Single();
+        detail.PlaceCaretForCheck(false, 4);
+        window.KeyTextInput("s");
+        await Task.Delay(400);
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("t");
 
-        Assert.Equal("eins\nZWEI\ndrei", window.Field<List<Document>>("documents")[1].Editor.Text);
+        Assert.Equal("eins\nZWEI\ndrei", afterPaneEdit);
+        Assert.Equal("eins\nZWEI\ndreist", window.Field<List<Document>>("documents")[1].Editor.Text);
         window.Close();
     }
 
