@@ -233,7 +233,8 @@ public sealed partial class MainWindow
         var close = new Button { Content = "×", Padding = new Thickness(5, 0), Background = Brushes.Transparent, Focusable = false, VerticalAlignment = VerticalAlignment.Center };
         ToolTip.SetTip(close, "Schließen (Strg+W)");
         var tab = new TabItem { Header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { icon, title, close } } };
-        var d = new Document(editor, tab, icon, new Border { IsVisible = false }) { Name = $"Unbenannt {++untitled}" };
+        untitled = Enumerable.Range(1, documents.Count + 1).First(n => documents.All(o => o.Name != $"Unbenannt {n}"));
+        var d = new Document(editor, tab, icon, new Border { IsVisible = false }) { Name = $"Unbenannt {untitled}" };
         close.Click += (_, _) => _ = CloseDocumentAsync(d);
         editor.Document.Changed += (_, _) => Edited(d);
         AttachView(d, editor);

@@ -206,6 +206,9 @@ public sealed partial class MainWindow
         RememberDisk(d);
         d.ExternalChange = false;
         RefreshHeader(d);
+        // The header is laid out before the banner closes: a header that changes in the pass that gives the tabs more
+        // height keeps its old width.
+        UpdateLayout();
         UpdateExternalBanner();
         UpdateStatus();
         SessionChanged();

@@ -178,11 +178,12 @@ internal sealed class RemoteBrowserWindow : Window
         entries.SelectionChanged += (_, _) => UpdateButtons();
 
         entries.DoubleTapped += async (_, _) => await ActivateAsync();
-        entries.KeyDown += async (_, e) =>
+        // Tunnel: the list box takes Enter for itself before a bubbling handler sees it.
+        entries.AddHandler(KeyDownEvent, async (_, e) =>
         {
             if (e.Key == Key.Enter) { e.Handled = true; await ActivateAsync(); return; }
             if (e.Key == Key.Back) { e.Handled = true; await NavigateAsync(RemoteClients.Parent(folder)); }
-        };
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         openButton.Click += async (_, _) => await ActivateAsync();
         up.Click += async (_, _) => await NavigateAsync(RemoteClients.Parent(folder));
         pathInput.KeyDown += async (_, e) =>

@@ -247,8 +247,8 @@ internal static class Relay
         string? key = (string?)m["key"];
         if (allow && key is not null && !IsDigits(key)) { peer.Send(Error("bad-key")); return; }
         string? newKey = allow ? key ?? room.WebKey ?? NewKey() : null;
-        // Shutting the view or changing its code sends every open browser view away.
-        if (newKey != room.WebKey) CloseViewers(room);
+        // Shutting the view sends every open browser view away; a new code only locks out old links.
+        if (!allow) CloseViewers(room);
         room.WebAllowed = allow;
         room.WebKey = newKey;
         Viewers(room);
