@@ -231,7 +231,8 @@ public sealed partial class MainWindow
         {
             DiagnosticLog.Exception("recent.save", error);
         }
-        UpdateRecent();
+        // Rebuilt once the menu has closed: an entry clicked in the open list must stay in it until then.
+        Avalonia.Threading.Dispatcher.UIThread.Post(UpdateRecent);
     }
 
     private void UpdateRecent()

@@ -103,7 +103,13 @@ public sealed partial class MainWindow
                 Margin = new Thickness(1),
                 Child = new DockPanel { Children = { title, (Control)d.Tab.Tag! } },
             };
-            cell.AddHandler(GotFocusEvent, (_, _) => tabs.SelectedItem = d.Tab, handledEventsToo: true);
+            // A click or key makes the tile's document current; focus handed back without one (a closing menu,
+            // the focus that TabChanged posts) does not, or two tiles would take the tab from each other.
+            cell.AddHandler(GotFocusEvent, (_, e) =>
+            {
+                if (e.NavigationMethod != NavigationMethod.Unspecified)
+                    tabs.SelectedItem = d.Tab;
+            }, handledEventsToo: true);
             Grid.SetColumn(cell, i % columns);
             Grid.SetRow(cell, i / columns);
             tiles.Children.Add(cell);

@@ -1,7 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
@@ -96,20 +98,41 @@ public sealed class MainWindowViewTests
         var window = WindowHarness.Open(temp.File("state"), files);
         List<string> Shown() => [.. window.GetVisualDescendants().OfType<TextEditor>().Where(e => e.IsEffectivelyVisible).Select(e => e.Text)];
 
+        void Click(Visual target)
+        {
+            window.UpdateLayout();
+            var root = TopLevel.GetTopLevel(target)!;
+            var point = target.TranslatePoint(new Point(8, 8), root)!.Value;
+            root.MouseDown(point, MouseButton.Left);
+            root.MouseUp(point, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var tabs = window.Field<TabControl>("tabs");
+        var changes = 0;
+        tabs.SelectionChanged += (_, _) => Assert.True(++changes < 50, "Two tiles take the current document from each other.");
         window.SetLayout(MainWindow.WindowLayout.Tiles);
-        window.SetLayout(MainWindow.WindowLayout.Stacked);
-        window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
+        Click(window.Field<List<Document>>("documents")[0].Editor.TextArea);
+        var fileMenu = window.Field<Menu>("mainMenu").Items.OfType<MenuItem>().First();
+        Click(fileMenu);
+        Click(fileMenu.Items.OfType<MenuItem>().First());
         window.Focused().Document.Insert(0, "neu");
+        window.SetLayout(MainWindow.WindowLayout.Stacked);
         window.SetLayout(MainWindow.WindowLayout.SideBySide);
         var sideBySide = Shown();
-        window.Field<List<Document>>("documents")[1].Editor.TextArea.Focus();
+        Click(window.Field<List<Document>>("documents")[1].Editor.TextArea);
         window.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.Control);
+        var recentMenu = fileMenu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "_Zuletzt geöffnet"));
+        Click(fileMenu);
+        Click(recentMenu);
+        Click(recentMenu.Items.OfType<MenuItem>().First(item => ((string)item.Header!).EndsWith("b.txt")));
+        var reopened = (window.Current().Name, fileMenu.IsSubMenuOpen);
         window.SetLayout(MainWindow.WindowLayout.Tabs);
-        var tabs = window.Field<TabControl>("tabs");
-        var inTabs = Enumerable.Range(0, 3).Select(i => { tabs.SelectedIndex = i; Dispatcher.UIThread.RunJobs(); return Shown().Single(); }).ToList();
+        var inTabs = Enumerable.Range(0, 4).Select(i => { tabs.SelectedIndex = i; Dispatcher.UIThread.RunJobs(); return Shown().Single(); }).ToList();
 
         Assert.Equal(["a.txt", "b.txt", "c.txt", "neu"], sideBySide);
-        Assert.Equal(["a.txt", "c.txt", "neu"], inTabs);
+        Assert.Equal(("b.txt", false), reopened);
+        Assert.Equal(["a.txt", "c.txt", "neu", "b.txt"], inTabs);
         window.Close();
     }
 
