@@ -142,15 +142,18 @@ internal sealed class LineDetailPanel : UserControl
                 if (updating) return;
                 if (editor.Text.IndexOfAny(new[] { '\r', '\n' }) >= 0)
                 {
-                    updating = true;
-                    try
-                    {
-                        // The detail rows are deliberately one text line each.
-                        // Keep that invariant even for paste and autocorrect.
-                        if (editor.Document.UndoStack.CanUndo)
-                            editor.Document.UndoStack.Undo();
-                    }
-                    finally { updating = false; }
+                    // Posted: a paste's change is still open here, and the undo stack cannot undo it yet.
+                    Dispatcher.UIThread.Post(() => {
+                        updating = true;
+                        try
+                        {
+                            // The detail rows are deliberately one text line each.
+                            // Keep that invariant even for paste and autocorrect.
+                            if (editor.Document.UndoStack.CanUndo)
+                                editor.Document.UndoStack.Undo();
+                        }
+                        finally { updating = false; }
+                    });
                     // Multi-line text is rejected, not split, so Edited is never raised for it.
                     Notice?.Invoke("Mehrzeiligen Text bitte im großen Vergleichseditor einfügen.");
                     return;

@@ -82,9 +82,15 @@ public sealed class MainWindowViewTests
         await Task.Delay(400);
         Dispatcher.UIThread.RunJobs();
         window.KeyTextInput("t");
+        await window.Clipboard!.SetTextAsync("x\ny");
+        window.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
+        await Task.Delay(100);
+        Dispatcher.UIThread.RunJobs();
 
         Assert.Equal("eins\nZWEI\ndrei", afterPaneEdit);
         Assert.Equal("eins\nZWEI\ndreist", window.Field<List<Document>>("documents")[1].Editor.Text);
+        Assert.Equal(("eins\nZWEI\ndreist", "dreist"), (panes[1].Text, detail.GetVisualDescendants().OfType<TextEditor>().ElementAt(1).Text));
+        Assert.Equal("Mehrzeiligen Text bitte im großen Vergleichseditor einfügen.", window.Field<TextBlock>("messageStatus").Text);
         window.Close();
     }
 
