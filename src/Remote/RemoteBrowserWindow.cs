@@ -399,7 +399,9 @@ internal sealed class RemoteBrowserWindow : Window
                                          .ToList();
             entries.SelectedIndex = entries.ItemCount > 0 ? 0 : -1;
             status.Text = $"{connected.Name}: {path} · {listing.Count(e => e.IsDirectory)} Ordner, {listing.Count(e => !e.IsDirectory)} Dateien";
-            entries.Focus();
+            // The selected row takes the focus, so the keys act on it: the list itself would pass Up and Down on.
+            entries.UpdateLayout();
+            (entries.ContainerFromIndex(entries.SelectedIndex) ?? entries).Focus();
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
