@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using AvaloniaEdit;
 using ElriTra.Camera;
 using ElriTra.Remote;
@@ -232,7 +233,7 @@ public sealed partial class MainWindow
             DiagnosticLog.Exception("recent.save", error);
         }
         // Rebuilt once the menu has closed: an entry clicked in the open list must stay in it until then.
-        Avalonia.Threading.Dispatcher.UIThread.Post(UpdateRecent);
+        Dispatcher.UIThread.Post(UpdateRecent);
     }
 
     private void UpdateRecent()
