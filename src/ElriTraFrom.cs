@@ -482,7 +482,22 @@ namespace ElriTra
                 // the new file's contents over the previously saved file, then set once the text
                 // is loaded.
                 this.savedFileName = null;
-                this.MainRichTextBox.Text = sr.ReadToEnd();
+                string text = sr.ReadToEnd();
+                string extension = Path.GetExtension(OpenFileDialog1.FileName);
+                extension = extension.ToLower();
+
+                // rtf is an exception! A file that holds RTF is loaded as rich text, so the markup is
+                // not shown as text and the autosave writes the document back rather than wrapping
+                // its markup in new RTF. Plain text under a ".rtf" name is read as before: the RTF
+                // reader would drop its line breaks, or throw.
+                if (Operators.CompareString(extension, ".rtf", false) == 0 && text.StartsWith(@"{\rtf", StringComparison.Ordinal))
+                {
+                    this.MainRichTextBox.Rtf = text;
+                }
+                else
+                {
+                    this.MainRichTextBox.Text = text;
+                }
                 sr.Close();
                 this.savedFileName = OpenFileDialog1.FileName;
             }
@@ -534,18 +549,28 @@ namespace ElriTra
                 string extension = Path.GetExtension(this.savedFileName);
                 extension = extension.ToLower();
 
-                // rtf is an exception!
-                if (Operators.CompareString(extension, ".rtf", false) == 0)
+                try
                 {
-                    this.MainRichTextBox.SaveFile(this.savedFileName);
+                    // rtf is an exception!
+                    if (Operators.CompareString(extension, ".rtf", false) == 0)
+                    {
+                        this.MainRichTextBox.SaveFile(this.savedFileName);
+                    }
+                    else
+                    {
+                        var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
+                        StreamWriter s = new StreamWriter(fs);
+                        string[] tempFile = this.MainRichTextBox.Lines;
+                        s.Write(string.Join(s.NewLine, tempFile));
+                        s.Close();
+                    }
                 }
-                else
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
-                    StreamWriter s = new StreamWriter(fs);
-                    string[] tempFile = this.MainRichTextBox.Lines;
-                    s.Write(string.Join(s.NewLine, tempFile));
-                    s.Close();
+                    // Cleared before the message, whose loop may still deliver typed keys, so the
+                    // user is told once and autosave stops. Save then goes to Save As.
+                    this.savedFileName = null;
+                    MessageBox.Show("The file could not be saved: " + ex.Message + "\r\nUse Save As to save the text elsewhere.", "ElriTra", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
             }
             else
@@ -556,7 +581,8 @@ namespace ElriTra
 
         /// <summary>
         /// While a file name is set, every edit rewrites the whole file: as RTF for a ".rtf" name,
-        /// otherwise as plain lines. While it is null, edits are only kept in memory.
+        /// otherwise as plain lines. While it is null, edits are only kept in memory. A file that
+        /// cannot be written clears the name.
         /// </summary>
         private void MainRichTextBox_TextChanged(object sender, EventArgs e)
         {
@@ -565,18 +591,28 @@ namespace ElriTra
                 string extension = Path.GetExtension(this.savedFileName);
                 extension = extension.ToLower();
 
-                // rtf is an exception!
-                if (Operators.CompareString(extension, ".rtf", false) == 0)
+                try
                 {
-                    this.MainRichTextBox.SaveFile(this.savedFileName);
+                    // rtf is an exception!
+                    if (Operators.CompareString(extension, ".rtf", false) == 0)
+                    {
+                        this.MainRichTextBox.SaveFile(this.savedFileName);
+                    }
+                    else
+                    {
+                        var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
+                        StreamWriter s = new StreamWriter(fs);
+                        string[] tempFile = this.MainRichTextBox.Lines;
+                        s.Write(string.Join(s.NewLine, tempFile));
+                        s.Close();
+                    }
                 }
-                else
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
-                    StreamWriter s = new StreamWriter(fs);
-                    string[] tempFile = this.MainRichTextBox.Lines;
-                    s.Write(string.Join(s.NewLine, tempFile));
-                    s.Close();
+                    // Cleared before the message, whose loop may still deliver typed keys, so the
+                    // user is told once and autosave stops. Save then goes to Save As.
+                    this.savedFileName = null;
+                    MessageBox.Show("The file could not be saved: " + ex.Message + "\r\nUse Save As to save the text elsewhere.", "ElriTra", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
             }
         }

@@ -65,9 +65,7 @@ public sealed partial class MainWindow
             // Disposed in finally so the transfer is released even when one of the reads throws.
             if (data is IDisposable d) d.Dispose();
         }
-        // True when the platform transfer gave no text and the WindowsClipboardText fallback is
-        // used instead.
-        var win32 = text is null;
+        // Without text from the platform transfer, the WindowsClipboardText fallback is used instead.
         text ??= WindowsClipboardText.TryRead();
         // The Office Excel namespace in the HTML also marks a spreadsheet source, even without a
         // Biff or XML Spreadsheet format.
@@ -77,10 +75,8 @@ public sealed partial class MainWindow
         if (!rectangular && excel && text is not null)
         {
             text = ExcelClipboardTable.Format(text, html);
-            // This sets the third tuple element to true for reshaped spreadsheet text as well.
-            win32 = true;
         }
-        return (text, rectangular, win32);
+        return (text, rectangular, excel);
     }
 
     private async Task<bool> SaveToRemoteAsync(RemoteLink link, Document d)

@@ -45,15 +45,16 @@ internal sealed class SessionStore : IDisposable
                 // unavailable before any of its documents are merged.
                 foreach (var document in session.Documents) Encoding.GetEncoding(document.CodePage);
                 // The tab index is clamped into this session's range and shifted by the documents
-                // already merged, e.g. 3 earlier documents and ActiveTab 1 give 4.
-                active = documents.Count + Math.Clamp(session.ActiveTab, 0, Math.Max(0, session.Documents.Count - 1));
+                // already merged, e.g. 3 earlier documents and ActiveTab 1 give 4. A session without
+                // documents has no tab and leaves the earlier one active.
+                if (session.Documents.Count > 0) active = documents.Count + Math.Clamp(session.ActiveTab, 0, Math.Max(0, session.Documents.Count - 1));
                 documents.AddRange(session.Documents);
                 fontSize = double.IsFinite(session.FontSize) ? Math.Clamp(session.FontSize, 8, 48) : 15;
                 // The lock stays held until Save deletes the file, so no other instance can
                 // recover the same session meanwhile.
                 recovered.Add((file, file + ".lock", lockHandle));
             }
-            catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException or UnauthorizedAccessException or ArgumentException)
+            catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
             {
                 // An unreadable session keeps its file and is neither merged nor deleted, only
                 // reported.

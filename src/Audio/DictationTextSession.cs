@@ -160,9 +160,9 @@ internal sealed class DictationTextSession
             insertion = new DictationInsertion(() => anchor.Offset, read, (offset, length, value) =>
             {
                 replace(offset, length, value);
-                // Positions are rebased as internal edits, so an anchor equal to the edit offset
-                // stays before the dictated text.
-                foreach (var position in positions) position.Replace(offset, length, value.Length);
+                // Positions are rebased as internal edits, so this item's anchor at the edit offset
+                // stays before its dictated text; another item's anchor there moves past it.
+                foreach (var position in positions) position.Replace(offset, length, value.Length, external: position != anchor);
             });
             insertions[update.ItemId] = insertion;
         }

@@ -352,6 +352,7 @@ internal sealed class RemoteBrowserWindow : Window
         if (client is not null) await client.DisposeAsync();
         client = null;
         connected = null;
+        folder = "/";
         entries.ItemsSource = null;
         pathInput.Text = "";
     }
@@ -416,7 +417,7 @@ internal sealed class RemoteBrowserWindow : Window
 
     private async Task ActivateAsync()
     {
-        if (client is null || connected is null || entries.SelectedItem is not RemoteEntry entry) return;
+        if (client is null || connected is null || busy || entries.SelectedItem is not RemoteEntry entry) return;
         if (entry.IsDirectory)
         {
             await NavigateAsync(entry.Path);

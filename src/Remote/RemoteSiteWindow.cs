@@ -303,7 +303,7 @@ internal sealed class RemoteSiteWindow : Window
                      probe.IsWarning ? Warning : Good, bold: true);
                 return;
             }
-            Line("", Warning, bold: true);
+            Line("Kein Protokoll hat funktioniert.", Warning, bold: true);
         }
         catch (OperationCanceledException)
         {

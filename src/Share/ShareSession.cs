@@ -157,10 +157,9 @@ internal sealed class ShareSession
     /// Returns the plain digits, or null when the input is not a valid number.</summary>
     internal static string? NormalizeRoom(string input)
     {
-        // char.IsDigit also accepts non-ASCII decimal digits, so those pass the check and appear
-        // in the returned number.
-        string digits = new(input.Where(char.IsDigit).ToArray());
-        return digits.Length is >= MinRoomDigits and <= MaxRoomDigits && input.All(c => char.IsDigit(c) || char.IsWhiteSpace(c) || c is '-' or '.') ? digits : null;
+        // Digits are counted with IsAsciiDigit, so other Unicode digits count as stray characters.
+        string digits = new(input.Where(char.IsAsciiDigit).ToArray());
+        return digits.Length is >= MinRoomDigits and <= MaxRoomDigits && input.All(c => char.IsAsciiDigit(c) || char.IsWhiteSpace(c) || c is '-' or '.') ? digits : null;
     }
 
     /// <summary>A fresh, unguessable number of the same shape the server hands out – for the "pick a number"

@@ -93,6 +93,20 @@ public sealed class AiTests(OpenAiStandIn standIn) : IClassFixture<OpenAiStandIn
         Assert.Equal([false, true, false, true], updates.Select(u => u.Final));
     }
 
+    [Fact]
+    public void AnEarlierItemGrowingKeepsTheLaterItemBehindIt()
+    {
+        var document = "Anfang Ende";
+        var session = new DictationTextSession(7, () => document, (offset, length, text) => document = document.Remove(offset, length).Insert(offset, text));
+
+        Assert.True(session.Apply(new TranscriptionUpdate("item_1", 0, "hallo")));
+        Assert.True(session.Apply(new TranscriptionUpdate("item_2", 0, "welt")));
+        Assert.True(session.Apply(new TranscriptionUpdate("item_1", 0, "hallo du")));
+        Assert.True(session.Apply(new TranscriptionUpdate("item_2", 0, "welt heute")));
+
+        Assert.Equal("Anfang hallo du welt heute Ende", document);
+    }
+
     /// <summary>PCM16 at 24 kHz in the stand-in's tone code: 60 ms per character, 700 ms of silence after each utterance.</summary>
     internal static byte[] Speech(params string[] utterances)
     {

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using ElriTra.My;
@@ -11,7 +13,8 @@ using Xunit;
 
 namespace ElriTra.Tests;
 
-/// <summary>Drives the form's own menu items and text box; no file dialog is shown (the file name is set directly).</summary>
+/// <summary>Drives the form's own menu items and text box; the file name is mostly set directly, and a test that shows a
+/// dialog answers it from a timer.</summary>
 public sealed class ElriTraFromTests : IDisposable
 {
     private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elritrafrom-test-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -86,6 +89,37 @@ public sealed class ElriTraFromTests : IDisposable
     }
 
     [Fact]
+    public void TypingIntoAFileThatCannotBeWrittenWarnsOnceAndStopsAutosave()
+    {
+        // A folder that is gone: not even root can write there.
+        form.savedFileName = Path.Combine(folder, "weg", "notiz.txt");
+        form.Show();
+        form.MainRichTextBox.Select(form.MainRichTextBox.TextLength, 0);
+        // The warning is modal; under Mono it is a form of its own, closed here once shown.
+        var warnings = new List<string>();
+        using var closer = new Timer { Interval = 100 };
+        closer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
+            {
+                warnings.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
+                box.Close();
+            }
+        };
+        closer.Start();
+
+        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+        foreach (char c in "Hallo")
+            wndProc.Invoke(form.MainRichTextBox, new object[] { Message.Create(form.MainRichTextBox.Handle, 0x0102, (IntPtr)c, IntPtr.Zero) });
+        closer.Stop();
+
+        Assert.EndsWith("Hallo", form.MainRichTextBox.Text);
+        Assert.Null(form.savedFileName);
+        Assert.Contains("Save As", Assert.Single(warnings));
+        form.Close();
+    }
+
+    [Fact]
     public void RtfSaveKeepsFormattingReadableBack()
     {
         string path = Path.Combine(folder, "brief.rtf");
@@ -107,5 +141,48 @@ public sealed class ElriTraFromTests : IDisposable
             Assert.False(readBack.SelectionFont.Bold);
             Assert.Equal(box.Font.Name, readBack.SelectionFont.Name);
         }
+    }
+
+    [Fact]
+    public void RtfFileOpenedFromTheMenuStaysRtfWhenTyping()
+    {
+        string path = Path.Combine(folder, "brief.rtf");
+        File.WriteAllText(path, @"{\rtf1\ansi\deff0{\fonttbl{\f0 Times New Roman;}}\f0\fs24 Hallo {\b fett}}");
+        string original;
+        using (var readBack = new RichTextBox())
+        {
+            readBack.LoadFile(path);
+            original = readBack.Text.TrimEnd('\n');
+        }
+        form.Show();
+        // The Open dialog is modal; under Mono it is a form of its own, answered here as a user would: the path
+        // typed into its file name box, then its Open button.
+        using var answer = new Timer { Interval = 100 };
+        answer.Tick += (s, e) =>
+        {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
+            {
+                answer.Stop();
+                dialog.Controls.OfType<ComboBox>().Single(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "Open").PerformClick();
+            }
+        };
+        answer.Start();
+        form.OpenToolStripMenuItem.PerformClick();
+        answer.Stop();
+        Assert.Equal(path, form.savedFileName);
+
+        form.MainRichTextBox.Select(form.MainRichTextBox.TextLength, 0);
+        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+        wndProc.Invoke(form.MainRichTextBox, new object[] { Message.Create(form.MainRichTextBox.Handle, 0x0102, (IntPtr)'!', IntPtr.Zero) });
+
+        Assert.DoesNotContain(@"\rtf", form.MainRichTextBox.Text);
+        Assert.StartsWith(@"{\rtf", File.ReadAllText(path));
+        using (var readBack = new RichTextBox())
+        {
+            readBack.LoadFile(path);
+            Assert.Equal(original + "!", readBack.Text.TrimEnd('\n'));
+        }
+        form.Close();
     }
 }
