@@ -70,6 +70,14 @@ public sealed class ElriTraFromTests : IDisposable
         MySettingsProperty.Settings.Reset();
     }
 
+    /// <summary>Keys typed reach the text box as WM_CHAR messages.</summary>
+    private void Type(string text)
+    {
+        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+        foreach (char c in text)
+            wndProc.Invoke(form.MainRichTextBox, new object[] { Message.Create(form.MainRichTextBox.Handle, 0x0102, (IntPtr)c, IntPtr.Zero) });
+    }
+
     [Fact]
     public void TypingAutosavesOnceThereIsAFileName()
     {
@@ -78,10 +86,7 @@ public sealed class ElriTraFromTests : IDisposable
         form.Show();
         form.MainRichTextBox.Select(form.MainRichTextBox.TextLength, 0);
 
-        // Keys typed reach the text box as WM_CHAR messages.
-        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-        foreach (char c in "Hallo")
-            wndProc.Invoke(form.MainRichTextBox, new object[] { Message.Create(form.MainRichTextBox.Handle, 0x0102, (IntPtr)c, IntPtr.Zero) });
+        Type("Hallo");
 
         Assert.EndsWith("Hallo", form.MainRichTextBox.Text);
         Assert.Equal(form.MainRichTextBox.Text, File.ReadAllText(path));
@@ -108,9 +113,7 @@ public sealed class ElriTraFromTests : IDisposable
         };
         closer.Start();
 
-        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-        foreach (char c in "Hallo")
-            wndProc.Invoke(form.MainRichTextBox, new object[] { Message.Create(form.MainRichTextBox.Handle, 0x0102, (IntPtr)c, IntPtr.Zero) });
+        Type("Hallo");
         closer.Stop();
 
         Assert.EndsWith("Hallo", form.MainRichTextBox.Text);
@@ -173,8 +176,7 @@ public sealed class ElriTraFromTests : IDisposable
         Assert.Equal(path, form.savedFileName);
 
         form.MainRichTextBox.Select(form.MainRichTextBox.TextLength, 0);
-        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-        wndProc.Invoke(form.MainRichTextBox, new object[] { Message.Create(form.MainRichTextBox.Handle, 0x0102, (IntPtr)'!', IntPtr.Zero) });
+        Type("!");
 
         Assert.DoesNotContain(@"\rtf", form.MainRichTextBox.Text);
         Assert.StartsWith(@"{\rtf", File.ReadAllText(path));
