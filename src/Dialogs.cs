@@ -60,3 +60,10 @@ internal static class Dialogs
         return closed.Task;
     }
 }
+
+internal enum DialogAnswer
+{
+    Cancel,
+    Yes,
+    No,
+}

@@ -346,4 +346,11 @@ public sealed partial class MainWindow
     }
 
     internal void ShowShortComparisonNamesForCheck() => CurrentComparison?.View.UseShortNames(true);
+
+    internal void CompareVersionForCheck(int index)
+    {
+        FileHistory.FileVersion? version = history.All().ElementAtOrDefault(index);
+        if (version != null)
+            CompareWithVersion(version);
+    }
 }

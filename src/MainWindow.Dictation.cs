@@ -1,12 +1,15 @@
 using Avalonia.Controls;
 using AvaloniaEdit;
 using ElriTra.Audio;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
 
 namespace ElriTra;
 
-// Dictation into the editor or the AI chat's instruction box, and intelligent dictation around it. The display classes
-// in MainWindow.2.2.cs (DictationRun, DictationBinding, the targets) and MainWindow.5.cs (SmartEditBridge,
-// SmartAnswerPanel) hold the handlers these methods join.
+// Dictation into the editor or the AI chat's instruction box, and intelligent dictation around it. The helper classes
+// in MainWindow.DictationHandlers.cs (DictationRun, DictationBinding, the targets, SmartEditBridge, SmartAnswerPanel)
+// hold the handlers these methods join.
 public sealed partial class MainWindow
 {
     /// <summary>Set while a dictation run exists, from its start until it has finished; cancelled to drop what is pending.</summary>
@@ -283,5 +286,69 @@ public sealed partial class MainWindow
     {
         new SmartAnswerPanel { owner = this }.DismissClicked(null, new());
         smartQuestionHost.IsVisible = false;
+    }
+
+    /// <summary>Builds the panel that shows a question about the dictation and takes the answer, typed or spoken.</summary>
+    private Control BuildSmartQuestionPanel()
+    {
+        StackPanel panel = new() { Spacing = 16 };
+        panel.Children.Add(new TextBlock { Text = "Rückfrage zum Diktat", Foreground = Brushes.SlateGray });
+        panel.Children.Add(smartQuestion);
+        panel.Children.Add(smartListening);
+        panel.Children.Add(smartAnswer);
+        Button answer = new() { Content = "Antwort übernehmen", IsEnabled = false };
+        Button cancel = new() { Content = "Verwerfen" };
+        StackPanel row = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
+        row.Children.Add(answer);
+        row.Children.Add(smartSpeak);
+        row.Children.Add(cancel);
+        panel.Children.Add(row);
+        answer.Click += (_, _) => CompleteSmartQuestion();
+        // The answer button is enabled only when the text contains something other than
+        // whitespace.
+        smartAnswer.TextChanged += (_, _) => answer.IsEnabled = smartAnswer.Text?.Trim().Length > 0;
+        smartAnswer.KeyDown += (_, e) =>
+        {
+            // Plain Enter submits the answer; with Control or Alt held it is left to the text box.
+            // It is always marked handled, so an empty answer does not insert a line break either.
+            if (e.Key == Key.Enter && (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt)) == 0)
+            {
+                e.Handled = true;
+                if (answer.IsEnabled)
+                    CompleteSmartQuestion();
+            }
+        };
+        smartSpeak.Click += async (_, _) => await ToggleListeningAsync();
+        cancel.Click += (_, _) =>
+        {
+            HideSmartQuestionPanel();
+            messageStatus.Text = "Rückfrage verworfen.";
+        };
+        smartQuestionHost.Child = new Border
+        {
+            Background = Brushes.White,
+            BorderBrush = Brushes.LightSlateGray,
+            BorderThickness = new(1),
+            CornerRadius = new(12),
+            Padding = new(24),
+            MaxWidth = 660,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = panel,
+        };
+        UpdateSmartListening();
+        return smartQuestionHost;
+    }
+
+    /// <summary>Shows whether the microphone is listening, and whether the speak button pauses it or starts dictating the answer.</summary>
+    private void UpdateSmartListening()
+    {
+        bool listening = dictationAbort != null && !dictationConnecting && dictationStop?.Task.IsCompleted != true;
+        smartListening.Text = listening
+            ? "● Ich höre zu – antworte einfach weiter."
+            : dictationConnecting ? "Das Mikrofon wird verbunden …" : "Das Mikrofon ist aus. Zum Antworten „Antwort diktieren“ wählen.";
+        smartListening.Foreground = listening ? Brushes.ForestGreen : Brushes.SlateGray;
+        smartSpeak.Content = listening ? "Mikrofon pausieren" : "Antwort diktieren";
+        smartSpeak.IsEnabled = listening || dictationAbort == null;
     }
 }

@@ -5,13 +5,16 @@ using Avalonia.Threading;
 using Avalonia.LogicalTree;
 using AvaloniaEdit;
 using ElriTra.Camera;
+using System.ComponentModel;
+using Avalonia.Platform.Storage;
+using AvaloniaEdit.Editing;
 
 namespace ElriTra;
 
 // The editor's context menu with its "KI" submenu, the AI text commands, the AI chat, OCR and the webcam.
 public sealed partial class MainWindow
 {
-    /// <summary>The "KI" submenu of one editor view; its opening handler is in MainWindow.4.cs.</summary>
+    /// <summary>The "KI" submenu of one editor view; its opening handler is in MainWindow.TextAiMenu.cs.</summary>
     sealed partial class TextAiMenu
     {
         // The fixed commands' instructions to the AI.
@@ -306,6 +309,91 @@ public sealed partial class MainWindow
             panel.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "Senden")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             for (var wait = 0; wait < 1800 && textAiBusy; wait++)
                 await Task.Delay(100);
+        }
+    }
+
+    private sealed class EditorContextMenu
+    {
+        public TextEditor editor;
+        public MenuItem join;
+
+        internal void Cut()
+        {
+            MainWindow.CopyAsync(this.editor, true);
+        }
+
+        internal void Copy()
+        {
+            MainWindow.CopyAsync(this.editor, false);
+        }
+
+        internal void Paste()
+        {
+            MainWindow.PasteAsync(this.editor);
+        }
+
+        internal void Join()
+        {
+            MainWindow.JoinSelectedLines(this.editor);
+        }
+
+        internal void MenuOpening(object? sender, CancelEventArgs e)
+        {
+            // Join lines is offered only in a writable editor, without a rectangular selection,
+            // and when the selected text contains a line break, for example two selected lines.
+            this.join.IsEnabled = !this.editor.IsReadOnly && !(this.editor.TextArea.Selection is RectangleSelection) && this.editor.SelectedText.IndexOfAny(new char[2] { '\r', '\n' }) >= 0;
+        }
+    }
+
+    private async Task OpenOcrImageAsync(TextEditor editor)
+    {
+        // The busy flag blocks a second OCR or text-AI run; it is set before the first await so a
+        // repeated click during the file picker returns here, and the finally block always clears
+        // it.
+        if (textAiBusy || editor == null || editor.IsReadOnly) return;
+        textAiBusy = true;
+        try
+        {
+            // Dictation is stopped before the picker opens, so that it and the recognised text do
+            // not both write into the editor.
+            await StopDictationAsync();
+            IReadOnlyList<IStorageFile> files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            {
+                Title = "Bilddatei mit OCR erkennen",
+                AllowMultiple = false,
+                FileTypeFilter =
+                [
+                    new FilePickerFileType("Bilder (PNG, JPEG, BMP, WebP)")
+                    {
+                        Patterns = ["*.png", "*.jpg", "*.jpeg", "*.bmp", "*.webp"],
+                        MimeTypes = ["image/png", "image/jpeg", "image/bmp", "image/webp"],
+                        AppleUniformTypeIdentifiers = ["public.png", "public.jpeg", "com.microsoft.bmp", "org.webmproject.webp"]
+                    }
+                ]
+            });
+            // A cancelled picker yields an empty list; nothing is inserted and no error is shown.
+            if (files.Count == 0) return;
+            IStorageFile file = files[0];
+            byte[] bytes;
+            await using (Stream input = await file.OpenReadAsync())
+            using (MemoryStream buffer = new())
+            {
+                await input.CopyToAsync(buffer);
+                // The image is re-encoded off the UI thread; afterwards the editor may have been
+                // closed while awaiting, so recognition only runs if a document still owns this
+                // editor.
+                bytes = await Task.Run(() => ElriTra.Camera.CameraImage.ForOcr(buffer.ToArray()));
+                if (documents.All(d => d.Editor != editor)) return;
+                await RecognizeAndInsertOcrAsync(editor, bytes, file.Name);
+            }
+        }
+        catch (Exception error)
+        {
+            await ShowOcrErrorAsync(error);
+        }
+        finally
+        {
+            textAiBusy = false;
         }
     }
 }

@@ -263,4 +263,12 @@ public sealed partial class MainWindow
         area.Caret.Position = new TextViewPosition(atRow, atColumn);
         await PasteAsync(d.Editor);
     }
+
+    internal enum WindowLayout
+    {
+        Tabs = 0,
+        SideBySide = 1,
+        Stacked = 2,
+        Tiles = 3,
+    }
 }

@@ -24,21 +24,3 @@ internal enum CompareEvent
     ScrollIgnored,
     DetailRefresh,
 }
-
-internal enum DialogAnswer
-{
-    Cancel,
-    Yes,
-    No,
-}
-
-internal enum MarkerKind
-{
-    /// <summary>
-    /// Line markers for the compared pair.
-    /// </summary>
-    Inserted,
-    Modified,
-    Deleted,
-    OnlyHere,
-}

@@ -362,4 +362,52 @@ public sealed partial class MainWindow : Window
     Dispatcher.UIThread.Post(() => (canShare ? shareRoomBox : roomBox).Focus());
     return Card(panel);
   }
+
+  // Die Teilen-Steuerung spiegelt den Zustand des aktiven Dokuments: der Knopf ist aktiv,
+  // sobald eine Freigabe läuft.
+  private void InitializeSharing()
+  {
+    tabs.SelectionChanged += (_, e) =>
+    {
+      // SelectionChanged bubbles up from nested lists inside tabs; only the tab control's
+      // own changes update the share state.
+      if (!ReferenceEquals(e.Source, tabs)) return;
+      UpdateShareButton();
+      UpdateSharePulses();
+    };
+    shareOverlay.KeyDown += (_, e) =>
+    {
+      if (e.Key == Key.Escape)
+      {
+        CloseSharePanel();
+        e.Handled = true;
+      }
+    };
+    sharePulseTimer.Tick += (_, _) => PulseShareTabs();
+  }
+
+  private void UpdateShareButton()
+  {
+    shareButton.IsChecked = Current?.Share != null;
+  }
+
+  private void ToggleSharePanel()
+  {
+    UpdateShareButton();
+    if (shareOverlay.IsVisible)
+      CloseSharePanel();
+    else
+      ShowSharePanel(Current);
+  }
+
+  // Freigabe-Dialog als Überlagerung: laufende Freigabe anzeigen oder eine neue starten.
+  private void ShowSharePanel(Document? d)
+  {
+    sharePanelDocument = d;
+    // A document with a running share shows its session panel; otherwise, including when no
+    // document is active, the start panel is shown.
+    shareOverlay.Child = d?.Share is { } session ? BuildSharedPanel(d, session)
+      : BuildStartPanel(d);
+    shareOverlay.IsVisible = true;
+  }
 }
