@@ -63,172 +63,172 @@ public sealed class App : Application
 				// ends startup.
 				while (options.Length > 0 && options[0].StartsWith("--"))
 				{
-					if (options is ["--layout", var layoutName, .. var rest])
+					if (options is ["--layout", var layoutName, .. var afterLayout])
 					{
 						layout = Enum.Parse<MainWindow.WindowLayout>(layoutName, true);
-						options = rest;
+						options = afterLayout;
 					}
-					else if (options is ["--state", var file, .. var rest2])
+					else if (options is ["--state", var file, .. var afterState])
 					{
 						state = file;
-						options = rest2;
+						options = afterState;
 					}
-					else if (options is ["--compare-line", var line, .. var rest3])
+					else if (options is ["--compare-line", var line, .. var afterCompareLine])
 					{
 						compare = true;
 						compareLine = int.Parse(line);
-						options = rest3;
+						options = afterCompareLine;
 					}
-					else if (options is ["--chat", .. var rest4])
+					else if (options is ["--chat", .. var afterChat])
 					{
 						chat = true;
-						options = rest4;
+						options = afterChat;
 					}
-					else if (options is ["--wrap", .. var rest33])
+					else if (options is ["--wrap", .. var afterWrap])
 					{
 						wrap = true;
-						options = rest33;
+						options = afterWrap;
 					}
-					else if (options is ["--spelling", .. var rest34])
+					else if (options is ["--spelling", .. var afterSpelling])
 					{
 						spelling = true;
-						options = rest34;
+						options = afterSpelling;
 					}
-					else if (options is ["--settings", .. var rest35])
+					else if (options is ["--settings", .. var afterSettings])
 					{
 						settingsEditor = true;
-						options = rest35;
+						options = afterSettings;
 					}
-					else if (options is ["--copy-key", var lines, .. var rest5])
+					else if (options is ["--copy-key", var lines, .. var afterCopyKey])
 					{
 						copyKeyLines = lines.Split(',').Select(int.Parse).ToArray();
-						options = rest5;
+						options = afterCopyKey;
 					}
 					else if (options is ["--copy-rectangle", .. var values] && values.Length >= 6)
 					{
 						copyRectangle = values[..6].Select(int.Parse).ToArray();
 						options = values[6..];
 					}
-					else if (options is ["--paste-rectangle", var row, var column, var text, .. var rest6])
+					else if (options is ["--paste-rectangle", var row, var column, var text, .. var afterPasteRectangle])
 					{
 						rectRow = int.Parse(row);
 						rectColumn = int.Parse(column);
 						rectText = text.Replace('|', '\n');
-						options = rest6;
+						options = afterPasteRectangle;
 					}
-					else if (options is ["--history-compare", var version, .. var rest7])
+					else if (options is ["--history-compare", var version, .. var afterHistoryCompare])
 					{
 						historyCompare = int.Parse(version);
-						options = rest7;
+						options = afterHistoryCompare;
 					}
-					else if (options is ["--history", .. var rest8])
+					else if (options is ["--history", .. var afterHistory])
 					{
 						showHistory = true;
-						options = rest8;
+						options = afterHistory;
 					}
-					else if (options is ["--remote-browser", .. var rest9])
+					else if (options is ["--remote-browser", .. var afterRemoteBrowser])
 					{
 						remoteBrowser = true;
-						options = rest9;
+						options = afterRemoteBrowser;
 					}
-					else if (options is ["--remote-site", .. var rest19])
+					else if (options is ["--remote-site", .. var afterRemoteSite])
 					{
 						remoteSite = true;
-						options = rest19;
+						options = afterRemoteSite;
 					}
-					else if (options is ["--remote-site-test", .. var rest20])
+					else if (options is ["--remote-site-test", .. var afterRemoteSiteTest])
 					{
 						remoteSiteTest = true;
-						options = rest20;
+						options = afterRemoteSiteTest;
 					}
-					else if (options is ["--remote-open", var value, .. var rest10])
+					else if (options is ["--remote-open", var value, .. var afterRemoteOpen])
 					{
 						remoteOpen = value;
-						options = rest10;
+						options = afterRemoteOpen;
 					}
-					else if (options is ["--short-names", .. var rest11])
+					else if (options is ["--short-names", .. var afterShortNames])
 					{
 						shortNames = true;
-						options = rest11;
+						options = afterShortNames;
 					}
-					else if (options is ["--save-append", var saved, .. var rest12])
+					else if (options is ["--save-append", var saved, .. var afterSaveAppend])
 					{
 						saveAppend.Add(saved);
-						options = rest12;
+						options = afterSaveAppend;
 					}
-					else if (options is ["--detail-move", .. var rest13])
+					else if (options is ["--detail-move", .. var afterDetailMove])
 					{
 						detailMove = true;
-						options = rest13;
+						options = afterDetailMove;
 					}
-					else if (options is ["--detail-caret", var side, var caret, .. var rest14])
+					else if (options is ["--detail-caret", var side, var caret, .. var afterDetailCaret])
 					{
 						detailCaretLeft = side == "left";
 						detailCaret = int.Parse(caret);
-						options = rest14;
+						options = afterDetailCaret;
 					}
-					else if (options is ["--language-picker", var language, .. var rest15])
+					else if (options is ["--language-picker", var language, .. var afterLanguagePicker])
 					{
 						languagePicker = language;
-						options = rest15;
+						options = afterLanguagePicker;
 					}
-					else if (options is ["--settings-ai", .. var rest16])
+					else if (options is ["--settings-ai", .. var afterSettingsAi])
 					{
 						settingsAi = true;
-						options = rest16;
+						options = afterSettingsAi;
 					}
-					else if (options is ["--settings-camera", .. var rest17])
+					else if (options is ["--settings-camera", .. var afterSettingsCamera])
 					{
 						settingsCamera = true;
-						options = rest17;
+						options = afterSettingsCamera;
 					}
-					else if (options is ["--settings-audio", .. var rest18])
+					else if (options is ["--settings-audio", .. var afterSettingsAudio])
 					{
 						settingsAudio = true;
-						options = rest18;
+						options = afterSettingsAudio;
 					}
-					else if (options is ["--size", var width, var height, .. var rest21])
+					else if (options is ["--size", var width, var height, .. var afterSize])
 					{
 						size = (double.Parse(width), double.Parse(height));
-						options = rest21;
+						options = afterSize;
 					}
-					else if (options is ["--scale", var factor, .. var rest22])
+					else if (options is ["--scale", var factor, .. var afterScale])
 					{
 						// Only the scale uses the invariant culture; the size values are parsed in
 						// the current culture.
 						scale = double.Parse(factor, System.Globalization.CultureInfo.InvariantCulture);
-						options = rest22;
+						options = afterScale;
 					}
-					else if (options is ["--split", .. var rest23])
+					else if (options is ["--split", .. var afterSplit])
 					{
 						split = true;
-						options = rest23;
+						options = afterSplit;
 					}
-					else if (options is ["--compare", .. var rest24])
+					else if (options is ["--compare", .. var afterCompare])
 					{
 						compare = true;
-						options = rest24;
+						options = afterCompare;
 					}
-					else if (options is ["--share-panel", .. var rest25])
+					else if (options is ["--share-panel", .. var afterSharePanel])
 					{
 						sharePanel = true;
-						options = rest25;
+						options = afterSharePanel;
 					}
-					else if (options is ["--clipboard", .. var rest26])
+					else if (options is ["--clipboard", .. var afterClipboard])
 					{
 						clipboard = true;
-						options = rest26;
+						options = afterClipboard;
 					}
-					else if (options is ["--join", var room, var pin, .. var rest27])
+					else if (options is ["--join", var room, var pin, .. var afterJoin])
 					{
 						joinRoom = room;
 						joinPin = pin == "-" ? null : pin;
-						options = rest27;
+						options = afterJoin;
 					}
-					else if (options is ["--wait", var milliseconds, .. var rest28])
+					else if (options is ["--wait", var milliseconds, .. var afterWait])
 					{
 						wait = int.Parse(milliseconds);
-						options = rest28;
+						options = afterWait;
 					}
 					else
 						throw new ArgumentException("Unknown screenshot option " + options[0]);
@@ -283,9 +283,7 @@ public sealed class App : Application
 						await window.JoinForCheckAsync(joinRoom, joinPin);
 					if (sharePanel)
 						window.ShowSharePanelForCheck();
-					// Non-short-circuit OR; all three operands are plain booleans, so the result
-					// is the same as with ||.
-					if (clipboard | chat | spelling)
+					if (clipboard || chat || spelling)
 						await window.RunAiAndClipboardCheckAsync(clipboard, chat, spelling);
 					Window shown = window;
 					if (showHistory)
@@ -306,7 +304,7 @@ public sealed class App : Application
 						// The settings window is opened with fixed values and a handler that
 						// ignores its result, so the screenshot never changes stored settings.
 						var settings = new SettingsWindow(4, AiModelSettings.Model, AiModelSettings.Reasoning,
-							AiModelSettings.Prompts, 7, (_, _, _, _, _, _, _, _, _, _, _) => { });
+							AiModelSettings.Prompts, FileHistory.DefaultRetentionDays, (_, _, _, _, _, _, _, _, _, _, _) => { });
 						if (settingsAi)
 							settings.ShowAiTab();
 						if (settingsAudio)
@@ -334,8 +332,7 @@ public sealed class App : Application
 			}
 			else
 			{
-				string[] args = startup;
-				var window = new MainWindow(args);
+				var window = new MainWindow(startup);
 				// In normal mode files passed on by another instance are handed to the window on
 				// the UI thread, since the listener's callback may run on another thread.
 				SingleInstance.Listen(files => Dispatcher.UIThread.Post(() => window.ReceiveHandOff(files)));

@@ -49,9 +49,9 @@ public sealed partial class MainWindow
                     {
                         // The HTML is read as raw bytes and decoded as UTF-8. If this fails, it is
                         // logged and the paste goes on with the plain text alone.
-                        var b = await data.TryGetValueAsync(
+                        var bytes = await data.TryGetValueAsync(
                             DataFormat.CreateBytesPlatformFormat(htmlFormat.Identifier));
-                        if (b != null) html = System.Text.Encoding.UTF8.GetString(b);
+                        if (bytes != null) html = System.Text.Encoding.UTF8.GetString(bytes);
                     }
                     catch (Exception ex)
                     {

@@ -430,8 +430,8 @@ public sealed partial class MainWindow : Window
 				}
 				// Only a new, non-empty question resets the answer state and takes focus;
 				// repeating the same question keeps what the user has already typed or spoken.
-				bool flag = question.Length > 0 && question != this.owner.smartDisplayedQuestion;
-				if (flag)
+				bool isNewQuestion = question.Length > 0 && question != this.owner.smartDisplayedQuestion;
+				if (isNewQuestion)
 				{
 					this.owner.smartVoiceAnswers.Clear();
 					this.owner.smartSubmittedAnswers.Clear();
@@ -444,7 +444,7 @@ public sealed partial class MainWindow : Window
 				AutomationProperties.SetName(this.owner.smartAnswer, (question.Length > 0) ? "Antwort auf: " + question : "Antwort zum Diktat");
 				this.owner.smartQuestionHost.IsVisible = question.Length > 0;
 				this.owner.UpdateSmartListening();
-				if (flag)
+				if (isNewQuestion)
 				{
 					this.owner.smartAnswer.Focus();
 				}

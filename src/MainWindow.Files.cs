@@ -226,7 +226,7 @@ public sealed partial class MainWindow
             recent.RemoveRange(12, recent.Count - 12);
         try
         {
-            File.WriteAllText(settingsPath, JsonSerializer.Serialize(recent));
+            File.WriteAllText(recentFilesPath, JsonSerializer.Serialize(recent));
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {

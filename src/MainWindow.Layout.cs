@@ -10,6 +10,7 @@ using AvaloniaEdit;
 using AvaloniaEdit.Highlighting;
 using ElriTra.Camera;
 using ElriTra.Remote;
+using ElriTra.Share;
 
 namespace ElriTra;
 
@@ -27,10 +28,10 @@ public sealed partial class MainWindow
     /// <summary>AvaloniaEdit's marker format of a rectangular selection, and Visual Studio's of a column selection.</summary>
     private static readonly string RectangleFormat = AvaloniaEdit.Editing.RectangleSelection.RectangularSelectionDataType;
     private const string ColumnSelectFormat = "MSDEVColumnSelect";
-    private const int minPinDigits = 4;
+    private const int minPinDigits = ShareSession.MinSecretDigits;
     private static string[] Languages => LanguageDetector.Languages;
 
-    private readonly string settingsPath;
+    private readonly string recentFilesPath;
     private readonly string editorSettingsPath;
     private readonly FileHistory history;
     private readonly RemoteConnector remote;

@@ -5,17 +5,17 @@ namespace ElriTra;
 public sealed partial class MainWindow : Window
 {
     private void ShowRemoteBrowser(Guid? site = null) =>
-        new ElriTra.Remote.RemoteBrowserWindow(remote, OpenRemoteEntryAsync, site ?? ActiveSourceDocument?.Remote?.SiteId)
+        new RemoteBrowserWindow(remote, OpenRemoteEntryAsync, site ?? ActiveSourceDocument?.Remote?.SiteId)
             .ShowDialog(this);
 
-    private Document? FindRemote(ElriTra.Remote.RemoteUrl url) =>
+    private Document? FindRemote(RemoteUrl url) =>
         documents.FirstOrDefault(d => d.Remote is { } link && link.Url == url);
 
     // Öffnet einen Eintrag vom Server in einer lokalen Arbeitskopie.
-    private async Task<bool> OpenRemoteEntryAsync(ElriTra.Remote.RemoteProfile profile, ElriTra.Remote.IRemoteClient client,
-        ElriTra.Remote.RemoteEntry entry)
+    private async Task<bool> OpenRemoteEntryAsync(RemoteProfile profile, IRemoteClient client,
+        RemoteEntry entry)
     {
-        ElriTra.Remote.RemoteUrl url = profile.UrlOf(entry.Path);
+        RemoteUrl url = profile.UrlOf(entry.Path);
         // An already open copy of the same URL is only brought to the front; a second download
         // would create a separate working copy.
         if (FindRemote(url) is { } existing)
@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
             // The content is downloaded before the state is read; the state stored in the link is
             // what the later upload compares against.
             byte[] content = await client.DownloadAsync(entry.Path, CancellationToken.None);
-            ElriTra.Remote.RemoteFileState state = await client.StatAsync(entry.Path, CancellationToken.None);
+            RemoteFileState state = await client.StatAsync(entry.Path, CancellationToken.None);
             OpenRemoteCopy(profile, url, content, state);
             return true;
         }
@@ -36,20 +36,20 @@ public sealed partial class MainWindow : Window
         {
             DiagnosticLog.Exception("remote.open", error);
             await Dialogs.Message(this, "Datei konnte nicht geöffnet werden",
-                ElriTra.Remote.RemoteConnector.Describe(error));
+                RemoteConnector.Describe(error));
             return false;
         }
     }
 
     // Ein Remote-Link: passender gespeicherter Server – sonst muss er erst einmal angelegt werden.
-    private async Task OpenRemoteUrlAsync(ElriTra.Remote.RemoteUrl url)
+    private async Task OpenRemoteUrlAsync(RemoteUrl url)
     {
         if (FindRemote(url) is { } existing)
         {
             tabs.SelectedItem = existing.Tab;
             return;
         }
-        ElriTra.Remote.RemoteProfile? profile = remote.Find(url);
+        RemoteProfile? profile = remote.Find(url);
         if (profile == null)
         {
             await Dialogs.Message(this, "Server nicht gespeichert",
@@ -57,18 +57,18 @@ public sealed partial class MainWindow : Window
             return;
         }
         messageStatus.Text = $"Öffne {url} …";
-        (ElriTra.Remote.IRemoteClient client, ElriTra.Remote.RemoteProfile connected)? link = await
+        (IRemoteClient Client, RemoteProfile Profile)? connected = await
             remote.ConnectAsync(this, profile, location => messageStatus.Text = location, CancellationToken.None);
         // A null result means the connection was cancelled or failed; ConnectAsync handles
         // reporting, so this returns silently.
-        if (link is not { } connection) return;
-        ElriTra.Remote.IRemoteClient client = connection.client;
+        if (connected is not { } connection) return;
+        IRemoteClient client = connection.Client;
         try
         {
             // A fake entry is built from the URL because the file was not listed; size 0 and no
             // date are just placeholders for the download.
-            if (await OpenRemoteEntryAsync(connection.connected, client,
-                    new ElriTra.Remote.RemoteEntry(url.FileName, url.Path, false, 0, null)))
+            if (await OpenRemoteEntryAsync(connection.Profile, client,
+                    new RemoteEntry(url.FileName, url.Path, false, 0, null)))
                 messageStatus.Text = $"Geöffnet: {url}";
         }
         finally
@@ -82,8 +82,8 @@ public sealed partial class MainWindow : Window
 
     // Arbeitskopie im privaten Ordner der Notepad-Daten anlegen – getrennt von den
     // eigenen Dokumenten; das Hoch-/Herunterladen übernimmt der Remote-Link.
-    private void OpenRemoteCopy(ElriTra.Remote.RemoteProfile profile, ElriTra.Remote.RemoteUrl url,
-        byte[] content, ElriTra.Remote.RemoteFileState state)
+    private void OpenRemoteCopy(RemoteProfile profile, RemoteUrl url,
+        byte[] content, RemoteFileState state)
     {
         // Each copy gets its own random folder, so two servers with the same file name never share
         // a local path, and deleting the copy can remove the whole folder.
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
 
     internal async Task<string> OpenRemoteForCheckAsync(string address)
     {
-        ElriTra.Remote.RemoteUrl? url = ElriTra.Remote.RemoteUrl.TryParse(address);
+        RemoteUrl? url = RemoteUrl.TryParse(address);
         if (url == null) return "not an address: " + address;
         await OpenRemoteUrlAsync(url);
         Document? document = FindRemote(url);
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
 
     internal async Task<Window> ShowRemoteBrowserForCheckAsync()
     {
-        ElriTra.Remote.RemoteBrowserWindow window = new(remote, OpenRemoteEntryAsync);
+        RemoteBrowserWindow window = new(remote, OpenRemoteEntryAsync);
         window.Show(this);
         await window.ConnectForCheckAsync("/projekt");
         return window;
@@ -189,10 +189,10 @@ public sealed partial class MainWindow : Window
 
     internal async Task<Window> ShowRemoteSiteForCheckAsync(bool test)
     {
-        IReadOnlyList<ElriTra.Remote.RemoteProfile> profiles = remote.Store.Load();
-        ElriTra.Remote.RemoteProfile? profile = test ? profiles.FirstOrDefault(p => p.Protocol == ElriTra.Remote.RemoteProtocol.Ftp)
+        IReadOnlyList<RemoteProfile> profiles = remote.Store.Load();
+        RemoteProfile? profile = test ? profiles.FirstOrDefault(p => p.Protocol == RemoteProtocol.Ftp)
             : profiles.FirstOrDefault();
-        ElriTra.Remote.RemoteSiteWindow window = new(profile, profile != null && remote.Store.GetPassword(profile) != null,
+        RemoteSiteWindow window = new(profile, profile != null && remote.Store.GetPassword(profile) != null,
             () => profile == null ? null : remote.Store.GetPassword(profile));
         window.Show(this);
         if (test) await window.TestAsync();
@@ -265,31 +265,31 @@ public sealed partial class MainWindow : Window
             return false;
         }
         // Disposed on every return path below, including the conflict and failure returns.
-        await using var client = c.Item1;
+        await using var client = c.Client;
         try
         {
-            RemoteFileState remote = null;
+            RemoteFileState serverState = null;
             try
             {
                 // A missing file counts as null state, not as an error, so it can be recreated.
-                remote = await client.StatAsync(link.Url.Path, CancellationToken.None);
+                serverState = await client.StatAsync(link.Url.Path, CancellationToken.None);
             }
             catch (FileNotFoundException)
             {
             }
             // Conflicts are checked only when the link recorded a state; a link without one
             // uploads without asking.
-            if (link.State is not null && (remote is null || !remote.SameAs(link.State)))
+            if (link.State is not null && (serverState is null || !serverState.SameAs(link.State)))
             {
-                var gone = remote is null
+                var problem = serverState is null
                     ? $"„{link.Url.FileName}“ gibt es auf dem Server nicht mehr (gelöscht oder umbenannt)."
                     : $"„{link.Url.FileName}“ wurde auf dem Server geändert, seit du sie geöffnet hast.";
-                var message = remote is null
-                    ? $"{gone}\n\nTrotzdem hochladen und neu anlegen?"
-                    : $"{gone}\n\nBeim Öffnen: {link.State.Describe()}\nJetzt auf dem Server: {remote.Describe()}\n\nÜberschreiben ersetzt die Fassung des Servers durch deine.";
+                var message = serverState is null
+                    ? $"{problem}\n\nTrotzdem hochladen und neu anlegen?"
+                    : $"{problem}\n\nBeim Öffnen: {link.State.Describe()}\nJetzt auf dem Server: {serverState.Describe()}\n\nÜberschreiben ersetzt die Fassung des Servers durch deine.";
                 // A missing file offers only create or cancel. A changed file also offers a
                 // compare, which returns DialogAnswer.No.
-                var choice = remote is null
+                var choice = serverState is null
                     ? await Dialogs.Confirm(this, "Datei auf dem Server fehlt", message, "Neu anlegen", "Abbrechen")
                         ? DialogAnswer.Yes : DialogAnswer.Cancel
                     : await Dialogs.Choose(this, "Datei auf dem Server geändert", message,
@@ -301,12 +301,12 @@ public sealed partial class MainWindow : Window
                 }
                 if (choice == DialogAnswer.No)
                 {
-                    var shown = TextFileEncoding.Decode(await client.DownloadAsync(link.Url.Path, CancellationToken.None)).Item1;
+                    var serverText = TextFileEncoding.Decode(await client.DownloadAsync(link.Url.Path, CancellationToken.None)).Text;
                     // Moving the anchor to the server state means the next save prompts only if
                     // the server changes again.
-                    link.State = remote;
+                    link.State = serverState;
                     var localText = d.Editor.Text;
-                    ShowProposal(d, localText, 0, localText.Length, shown, d.Name,
+                    ShowProposal(d, localText, 0, localText.Length, serverText, d.Name,
                         d.EditorLanguage, "Serverfassung");
                     messageStatus.Text = "Links deine Fassung, rechts die des Servers. Übernimm, was du brauchst, und speichere dann erneut.";
                     return false;

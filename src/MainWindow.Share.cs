@@ -79,7 +79,7 @@ public sealed partial class MainWindow
 			var digits = (shareRoomBox.Text ?? "").Count(char.IsDigit);
 			// Counts only digits: from 1 to 8 digits a PIN is required, with none or 9 and more it
 			// is optional.
-			sharePinLabel.Text = digits > 0 && digits < 9
+			sharePinLabel.Text = digits > 0 && digits < ShareSession.MinUnprotectedRoomDigits
 				? "Pflicht bei weniger als 9 Ziffern"
 				: "freiwillig – schützt das Mitschreiben";
 		}

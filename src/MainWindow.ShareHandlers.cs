@@ -21,8 +21,8 @@ public sealed partial class MainWindow : Window
     {
         internal async void JoinClicked(object? sender, RoutedEventArgs e)
         {
-            string? link = ReadName();
-            if (link == null)
+            string? name = ReadName();
+            if (name == null)
             {
                 return;
             }
@@ -54,8 +54,8 @@ public sealed partial class MainWindow : Window
             SetStatus(true, "Verbinde mit dem Teilen-Server …", false);
             try
             {
-                ShareSession.JoinResult result = await ShareSession.JoinAsync(room, link, null, cancel.Token, pin);
-                window.SaveShareName(link);
+                ShareSession.JoinResult result = await ShareSession.JoinAsync(room, name, null, cancel.Token, pin);
+                window.SaveShareName(name);
                 window.OpenJoined(result);
                 window.CloseSharePanel();
                 window.messageStatus.Text = "Geteiltem Dokument " + ShareSession.FormatRoom(result.Session.RoomId) + " beigetreten";
@@ -85,35 +85,35 @@ public sealed partial class MainWindow : Window
             {
                 return;
             }
-            string? link = ReadName();
-            if (link == null)
+            string? name = ReadName();
+            if (name == null)
             {
                 return;
             }
-            string? text = ShareSession.NormalizeRoom(shareRoomBox.Text ?? "");
-            if (text == null)
+            string? room = ShareSession.NormalizeRoom(shareRoomBox.Text ?? "");
+            if (room == null)
             {
                 SetStatus(false, "Die Nummer muss aus 4 bis 12 Ziffern bestehen (Leerzeichen dazwischen sind erlaubt).", true);
                 shareRoomBox.Focus();
                 shareRoomBox.SelectAll();
                 return;
             }
-            string text2 = (sharePinBox.Text ?? "").Trim();
+            string pin = (sharePinBox.Text ?? "").Trim();
             // A PIN is required whenever the room number has fewer than 9 digits; with a PIN
             // present, only its format is checked, so a short number such as 1234 passes only
             // together with a valid PIN.
-            if (text2.Length == 0 && text.Length < 9 || text2.Length > 0 && !ShareSession.IsPin(text2))
+            if (pin.Length == 0 && room.Length < ShareSession.MinUnprotectedRoomDigits || pin.Length > 0 && !ShareSession.IsPin(pin))
             {
-                SetStatus(false, (text2.Length == 0) ? "Eigene Nummern mit weniger als 9 Ziffern brauchen eine PIN (4 bis 12 Ziffern) – sonst sind sie zu leicht zu erraten." : "Die PIN besteht aus 4 bis 12 Ziffern.", true);
+                SetStatus(false, (pin.Length == 0) ? "Eigene Nummern mit weniger als 9 Ziffern brauchen eine PIN (4 bis 12 Ziffern) – sonst sind sie zu leicht zu erraten." : "Die PIN besteht aus 4 bis 12 Ziffern.", true);
                 sharePinBox.Focus();
                 sharePinBox.SelectAll();
                 return;
             }
-            string? text3 = null;
+            string? viewKey = null;
             if (allowWeb.IsChecked == true)
             {
-                text3 = ShareSession.NormalizeViewKey(shareKeyBox.Text ?? "");
-                if (text3 == null)
+                viewKey = ShareSession.NormalizeViewKey(shareKeyBox.Text ?? "");
+                if (viewKey == null)
                 {
                     SetStatus(false, "Der Code fürs Mitlesen besteht aus 4 bis 12 Ziffern.", true);
                     shareKeyBox.Focus();
@@ -125,10 +125,10 @@ public sealed partial class MainWindow : Window
             SetStatus(true, "Verbinde mit dem Teilen-Server …", false);
             try
             {
-                ShareSession result = await ShareSession.CreateAsync(document.Primary, link, document.Name, document.EditorLanguage, null, cancel.Token, text, allowWeb.IsChecked == true, text2, text3);
-                window.SaveShareName(link);
-                window.BindShare(document, result);
-                window.messageStatus.Text = "Geteilt unter " + ShareSession.FormatRoom(result.RoomId);
+                ShareSession session = await ShareSession.CreateAsync(document.Primary, name, document.Name, document.EditorLanguage, null, cancel.Token, room, allowWeb.IsChecked == true, pin, viewKey);
+                window.SaveShareName(name);
+                window.BindShare(document, session);
+                window.messageStatus.Text = "Geteilt unter " + ShareSession.FormatRoom(session.RoomId);
                 window.CloseSharePanel();
             }
             catch (OperationCanceledException)
@@ -237,10 +237,9 @@ public sealed partial class MainWindow : Window
 
         internal void UpdateApply()
         {
-            Button button = this.apply;
-            string? text = ShareSession.NormalizeViewKey(this.keyBox.Text ?? "");
+            string? key = ShareSession.NormalizeViewKey(this.keyBox.Text ?? "");
             // Apply is enabled only for a well-formed code that differs from the one now in use.
-            button.IsEnabled = text != null && text != this.linkScope.panel.share.WebViewerKey;
+            this.apply.IsEnabled = key != null && key != this.linkScope.panel.share.WebViewerKey;
         }
 
         internal void KeyChanged(object? sender, TextChangedEventArgs e)
@@ -253,11 +252,11 @@ public sealed partial class MainWindow : Window
 
         internal void ApplyClicked(object? sender, RoutedEventArgs e)
         {
-            string? text = ShareSession.NormalizeViewKey(this.keyBox.Text ?? "");
-            if (text != null)
+            string? key = ShareSession.NormalizeViewKey(this.keyBox.Text ?? "");
+            if (key != null)
             {
                 this.linkScope.panel.owner.shareKeyDraft = null;
-                this.linkScope.panel.share.SetWebViewers(true, text);
+                this.linkScope.panel.share.SetWebViewers(true, key);
             }
         }
     }

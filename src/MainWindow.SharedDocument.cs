@@ -346,8 +346,8 @@ public sealed partial class MainWindow : Window
         UpdateSharePulses();
 
         d.ShareIcon.IsVisible = d.Share != null;
-        ToolTip.SetTip(d.ShareIcon, d.Share is { } isShared
-            ? "Geteilt unter " + ShareSession.FormatRoom(isShared.RoomId) + (isShared.IsOwner ? "" : " (beigetreten)")
+        ToolTip.SetTip(d.ShareIcon, d.Share is { } session
+            ? "Geteilt unter " + ShareSession.FormatRoom(session.RoomId) + (session.IsOwner ? "" : " (beigetreten)")
             : null);
 
         Border banner = d.ShareBanner;

@@ -382,7 +382,7 @@ public sealed partial class MainWindow
                 // The image is re-encoded off the UI thread; afterwards the editor may have been
                 // closed while awaiting, so recognition only runs if a document still owns this
                 // editor.
-                bytes = await Task.Run(() => ElriTra.Camera.CameraImage.ForOcr(buffer.ToArray()));
+                bytes = await Task.Run(() => CameraImage.ForOcr(buffer.ToArray()));
                 if (documents.All(d => d.Editor != editor)) return;
                 await RecognizeAndInsertOcrAsync(editor, bytes, file.Name);
             }

@@ -24,12 +24,12 @@ public sealed partial class MainWindow
 
 			// The fixed rewrite commands need non-empty text and no rectangular selection; the
 			// custom entry below may still run on an empty document.
-			var geometrisieren = !busy && tooMuchMessage == null
+			var canRewrite = !busy && tooMuchMessage == null
 				&& editor.Document.TextLength > 0
 				&& editor.TextArea.Selection is not RectangleSelection;
 
 			spelling.IsEnabled = toEnglish.IsEnabled = toGerman.IsEnabled
-				= toMarkdown.IsEnabled = beautify.IsEnabled = geometrisieren;
+				= toMarkdown.IsEnabled = beautify.IsEnabled = canRewrite;
 			custom.IsEnabled = !busy && tooMuchMessage == null
 				&& editor.TextArea.Selection is not RectangleSelection;
 
@@ -39,7 +39,7 @@ public sealed partial class MainWindow
 			foreach (var prompt in AiModelSettings.Prompts)
 			{
 				var item = new MenuItem { Header = new TextBlock { Text = prompt.Name } };
-				item.IsEnabled = geometrisieren;
+				item.IsEnabled = canRewrite;
 				ToolTip.SetTip(item, prompt.Prompt);
 				// The lambda captures this prompt, so each item runs its own instruction text.
 				item.Click += (_, _) => Window()?.RunTextAiAsync(editor, prompt.Name,

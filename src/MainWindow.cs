@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         // Legacy code pages such as Windows-1252 are only available on .NET after this provider is
         // registered, so it must run before any file is decoded.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        settingsPath = Path.Combine(stateDirectory, "recent.json");
+        recentFilesPath = Path.Combine(stateDirectory, "recent.json");
         editorSettingsPath = Path.Combine(stateDirectory, "settings.json");
         history = new(Path.Combine(stateDirectory, "History"));
         remote = new RemoteConnector(new RemoteSiteStore(stateDirectory));
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
         foreach (var editor in documents.SelectMany(d => d.Views)) ApplyShowInvisibles(editor);
         BindKeys();
         // A missing or corrupt recent list is ignored, and a JSON null becomes an empty list.
-        try { recent.AddRange(JsonSerializer.Deserialize<List<string>>(File.ReadAllText(settingsPath)) ?? []); } catch { }
+        try { recent.AddRange(JsonSerializer.Deserialize<List<string>>(File.ReadAllText(recentFilesPath)) ?? []); } catch { }
         UpdateRecent();
         searchWindow.FindNextRequested += FindNext; searchWindow.FindAllRequested += FindAll;
         searchWindow.ReplaceRequested += Replace; searchWindow.ReplaceAllRequested += ReplaceAll;

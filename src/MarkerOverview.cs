@@ -14,7 +14,7 @@ internal sealed class MarkerOverview :Control
 {
     private readonly TextEditor editor;
     private readonly Func<IReadOnlyList<ChangeMarker>> markers;
-    static readonly IBrush Background=new ImmutableSolidColorBrush(Color.FromRgb(237,241,244));
+    static readonly IBrush Background=EditorAppearance.Gutter;
     static readonly IPen ViewportPen=new ImmutablePen(new ImmutableSolidColorBrush(Color.FromRgb(110,136,160)));
     internal Action<int>? BeforeNavigate;
     internal MarkerOverview(TextEditor editor,Func<IReadOnlyList<ChangeMarker>> markers)

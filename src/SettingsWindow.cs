@@ -116,14 +116,14 @@ sealed class SettingsWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Right
         };
         promptList = new ListBox();
-        promptNameInput = new TextBox { Padding = new Thickness(5), Margin = new Thickness(0, 6, 0, 12), MaxLength = 60 };
+        promptNameInput = new TextBox { Padding = new Thickness(5), Margin = new Thickness(0, 6, 0, 12), MaxLength = AiPrompt.MaxNameLength };
         promptTextInput = new TextBox
         {
             Padding = new Thickness(5),
             Margin = new Thickness(0, 6, 0, 0),
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
-            MaxLength = 4000
+            MaxLength = AiPrompt.MaxPromptLength
         };
         deletePrompt = new Button { Content = "Löschen", Padding = new Thickness(10, 3) };
         promptUp = new Button { Content = "↑", Width = 28 };
@@ -206,7 +206,7 @@ sealed class SettingsWindow : Window
         aiPage.Children.Add(tokenLimit);
         aiPage.Children.Add(new TextBlock
             {
-                Text = $"Eingabe und Antwort zusammen, je Anfrage (Rechtschreibung, Übersetzung, Chat-Frage, OCR, jede Sprechpause im intelligenten Diktat). Die Eingabe wird vor dem Senden geschätzt; was nicht passt, wird gar nicht erst gesendet. Der markierte Text darf höchstens die Hälfte belegen, weil die Antwort etwa genauso lang wird. Standard {64000:N0} (etwa 100 KB Text), erlaubt {4000:N0} bis {400000:N0}. Das Live-Diktat selbst wird nach Audiominuten abgerechnet und fällt nicht darunter.",
+                Text = $"Eingabe und Antwort zusammen, je Anfrage (Rechtschreibung, Übersetzung, Chat-Frage, OCR, jede Sprechpause im intelligenten Diktat). Die Eingabe wird vor dem Senden geschätzt; was nicht passt, wird gar nicht erst gesendet. Der markierte Text darf höchstens die Hälfte belegen, weil die Antwort etwa genauso lang wird. Standard {AiModelSettings.DefaultMaxTokens:N0} (etwa 100 KB Text), erlaubt {AiModelSettings.MinMaxTokens:N0} bis {AiModelSettings.MaxMaxTokens:N0}. Das Live-Diktat selbst wird nach Audiominuten abgerechnet und fällt nicht darunter.",
                 Margin = new Thickness(0, 4, 0, 0),
                 Foreground = Hint,
                 TextWrapping = TextWrapping.Wrap
@@ -465,7 +465,7 @@ sealed class SettingsWindow : Window
             if (prompt.Name.Length == 0 && prompt.Prompt.Length == 0) continue;
             if (!prompt.IsValid)
             {
-                error = $"Prompt „{(prompt.Name.Length > 0 ? prompt.Name : "ohne Namen")}“: Bitte Kurzbeschreibung (bis {60} Zeichen) und Prompt (bis {4000} Zeichen) ausfüllen.";
+                error = $"Prompt „{(prompt.Name.Length > 0 ? prompt.Name : "ohne Namen")}“: Bitte Kurzbeschreibung (bis {AiPrompt.MaxNameLength} Zeichen) und Prompt (bis {AiPrompt.MaxPromptLength} Zeichen) ausfüllen.";
                 // Selecting the row that failed lets the prompts tab open with that entry loaded
                 // for editing.
                 promptList.SelectedItem = row;
@@ -562,9 +562,9 @@ sealed class SettingsWindow : Window
 
         // 0 is allowed and means no old versions are kept; the hint text says existing versions
         // are then deleted. The upper limit is 3650 days.
-        if (!int.TryParse(historyDaysInput.Text, out var historyDays) || historyDays is < 0 or > 3_650)
+        if (!int.TryParse(historyDaysInput.Text, out var historyDays) || historyDays is < 0 or > FileHistory.MaxRetentionDays)
         {
-            errorText.Text = $"Bitte für die alten Versionen eine ganze Zahl von 0 bis {3650} Tagen eingeben.";
+            errorText.Text = $"Bitte für die alten Versionen eine ganze Zahl von 0 bis {FileHistory.MaxRetentionDays} Tagen eingeben.";
             tabs.SelectedIndex = 0;
             historyDaysInput.Focus();
             historyDaysInput.SelectAll();
@@ -595,9 +595,9 @@ sealed class SettingsWindow : Window
         // shown at load; for example "64.000" in German reads as 64000. A decimal part or a sign
         // is rejected.
         if (!int.TryParse(maxTokensInput.Text, NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var maxTokens)
-            || maxTokens is < 4000 or > 400000)
+            || maxTokens is < AiModelSettings.MinMaxTokens or > AiModelSettings.MaxMaxTokens)
         {
-            errorText.Text = $"Bitte für die Tokens je KI-Auftrag eine Zahl von {4000:N0} bis {400000:N0} eingeben.";
+            errorText.Text = $"Bitte für die Tokens je KI-Auftrag eine Zahl von {AiModelSettings.MinMaxTokens:N0} bis {AiModelSettings.MaxMaxTokens:N0} eingeben.";
             ShowAiTab();
             maxTokensInput.Focus();
             maxTokensInput.SelectAll();
