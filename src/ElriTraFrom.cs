@@ -330,8 +330,7 @@ namespace ElriTra
         /// </summary>
         private void ExitToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            DialogResult result = default(DialogResult);
-            result = MessageBox.Show("Save changes?", "ElriTra", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation);
+            DialogResult result = MessageBox.Show("Save changes?", "ElriTra", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation);
             if (result == DialogResult.No)
             {
                 Application.Exit();
@@ -490,7 +489,7 @@ namespace ElriTra
                 // not shown as text and the autosave writes the document back rather than wrapping
                 // its markup in new RTF. Plain text under a ".rtf" name is read as before: the RTF
                 // reader would drop its line breaks, or throw.
-                if (Operators.CompareString(extension, ".rtf", false) == 0 && text.StartsWith(@"{\rtf", StringComparison.Ordinal))
+                if (extension == ".rtf" && text.StartsWith(@"{\rtf", StringComparison.Ordinal))
                 {
                     this.MainRichTextBox.Rtf = text;
                 }
@@ -518,12 +517,12 @@ namespace ElriTra
                 extension = extension.ToLower();
 
                 // rtf is an exception!
-                if (Operators.CompareString(extension, ".rtf", false) == 0)
+                if (extension == ".rtf")
                 {
                     // RichTextBox.SaveFile(path) writes RTF, keeping fonts and colours. The plain
                     // branch drops them.
                     this.MainRichTextBox.SaveFile(SaveFileDialog1.FileName);
-                    this.savedFileName = SaveFileDialog1.FileName.ToString();
+                    this.savedFileName = SaveFileDialog1.FileName;
                 }
                 else
                 {
@@ -531,20 +530,18 @@ namespace ElriTra
                     StreamWriter s = new StreamWriter(fs);
                     // The lines are joined with line breaks, so a file opened and saved keeps its
                     // text. The StreamWriter defaults to UTF-8.
-                    string[] tempFile = this.MainRichTextBox.Lines;
-                    s.Write(string.Join(s.NewLine, tempFile));
+                    s.Write(string.Join(s.NewLine, this.MainRichTextBox.Lines));
                     s.Close();
 
-                    this.savedFileName = SaveFileDialog1.FileName.ToString();
+                    this.savedFileName = SaveFileDialog1.FileName;
                 }
             }
         }
 
         private void SaveToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            // Operators.CompareString treats null as equal to null, so an unsaved document goes to
-            // SaveFileAs.
-            if (Operators.CompareString(this.savedFileName, null, false) != 0)
+            // An unsaved document, with no file name, goes to SaveFileAs.
+            if (!string.IsNullOrEmpty(this.savedFileName))
             {
                 string extension = Path.GetExtension(this.savedFileName);
                 extension = extension.ToLower();
@@ -552,7 +549,7 @@ namespace ElriTra
                 try
                 {
                     // rtf is an exception!
-                    if (Operators.CompareString(extension, ".rtf", false) == 0)
+                    if (extension == ".rtf")
                     {
                         this.MainRichTextBox.SaveFile(this.savedFileName);
                     }
@@ -560,8 +557,7 @@ namespace ElriTra
                     {
                         var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
                         StreamWriter s = new StreamWriter(fs);
-                        string[] tempFile = this.MainRichTextBox.Lines;
-                        s.Write(string.Join(s.NewLine, tempFile));
+                        s.Write(string.Join(s.NewLine, this.MainRichTextBox.Lines));
                         s.Close();
                     }
                 }
@@ -586,7 +582,7 @@ namespace ElriTra
         /// </summary>
         private void MainRichTextBox_TextChanged(object sender, EventArgs e)
         {
-            if (Operators.CompareString(this.savedFileName, null, false) != 0)
+            if (!string.IsNullOrEmpty(this.savedFileName))
             {
                 string extension = Path.GetExtension(this.savedFileName);
                 extension = extension.ToLower();
@@ -594,7 +590,7 @@ namespace ElriTra
                 try
                 {
                     // rtf is an exception!
-                    if (Operators.CompareString(extension, ".rtf", false) == 0)
+                    if (extension == ".rtf")
                     {
                         this.MainRichTextBox.SaveFile(this.savedFileName);
                     }
@@ -602,8 +598,7 @@ namespace ElriTra
                     {
                         var fs = new FileStream(this.savedFileName, FileMode.Create, FileAccess.Write);
                         StreamWriter s = new StreamWriter(fs);
-                        string[] tempFile = this.MainRichTextBox.Lines;
-                        s.Write(string.Join(s.NewLine, tempFile));
+                        s.Write(string.Join(s.NewLine, this.MainRichTextBox.Lines));
                         s.Close();
                     }
                 }
