@@ -22,7 +22,7 @@ internal sealed class AiInstructionChat
 
         // The user sees only the conversational message. History is extended only after success.
         var input = history.Append(JsonSerializer.SerializeToElement(new { role = "user", content = message })).ToArray();
-        var response = await OpenAiOcr.SendAsync(
+        var response = await OpenAiClient.SendAsync(
             new
             {
                 model = "gpt-5.5",
@@ -35,7 +35,7 @@ internal sealed class AiInstructionChat
                 text = new { format = new { type = "json_schema", name = "editor_chat", strict = true, schema = new { type = "object", additionalProperties = false, required = new[] { "kind", "text" }, properties = new { kind = new { type = "string", @enum = new[] { "question", "result" } }, text = new { type = "string" } } } } }
             },
             token);
-        var value = OpenAiOcr.ReadOutput(response);
+        var value = OpenAiClient.ReadOutput(response);
         using var parsed = JsonDocument.Parse(value);
         var kind = parsed.RootElement.GetProperty("kind").GetString();
         var text = parsed.RootElement.GetProperty("text").GetString();

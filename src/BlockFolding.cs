@@ -122,13 +122,13 @@ static class BlockFolding
                // runs from the end of the opener to the end of the closer.
                var children = node.ChildNodes().ToList();
                if (children.Count < 2) continue;
-               var start = children[0];
-               var end = children[^1];
+               var opener = children[0];
+               var closer = children[^1];
                // Skips blocks whose End statement is missing, which would otherwise fold to the
                // end of whatever the parser attached.
-               if (end.IsMissing || end.GetFirstToken().IsMissing) continue;
-               var body = end.ToString().Trim();
-               Add(start.Span.End, end.Span.End, " … " + body[..Math.Min(80, body.Length)]);
+               if (closer.IsMissing || closer.GetFirstToken().IsMissing) continue;
+               var closerText = closer.ToString().Trim();
+               Add(opener.Span.End, closer.Span.End, " … " + closerText[..Math.Min(80, closerText.Length)]);
             }
          }
 

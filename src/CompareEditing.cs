@@ -14,11 +14,11 @@ sealed class CompareEditing : IDisposable
    /// Anchors sit at line starts and move before insertions, so text typed at a gap stays on the
    /// gap line.
    /// </summary>
-   private readonly List<TextAnchor> gaps = new();                       // zero-length lines created by Missing rows
+   private readonly List<TextAnchor> gaps = new();                       // zero-length lines created by imaginary rows
    /// <summary>
-   /// Fallback is the source delimiter text; it is empty for the last source line.
+   /// Delimiter is the source delimiter text; it is empty for the last source line.
    /// </summary>
-   private readonly List<(TextAnchor Anchor, string Fallback)> origins = new(); // source line ending after each projected line
+   private readonly List<(TextAnchor Anchor, string Delimiter)> origins = new(); // source line ending after each projected line
 
    internal event Action? Edited;
    internal event Action? ProjectionChanged;
@@ -86,7 +86,7 @@ sealed class CompareEditing : IDisposable
       var gapOffsets = gaps.Select(a => a.Offset).ToHashSet();
       var delimiters = origins.Where(o => !o.Anchor.IsDeleted)
          .GroupBy(o => editor.Document.GetLineByOffset(o.Anchor.Offset).LineNumber)
-         .ToDictionary(g => g.Key, g => g.Last().Fallback);
+         .ToDictionary(g => g.Key, g => g.Last().Delimiter);
       var sample = source.Lines.FirstOrDefault(l => l.DelimiterLength > 0);
       // Lines with no remembered delimiter get the first delimiter found in the source, or the
       // platform newline if the source has none.

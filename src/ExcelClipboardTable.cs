@@ -54,13 +54,13 @@ internal static class ExcelClipboardTable {
 			// The one-space gap between each of the spanned columns counts toward the room
 			// available, e.g. widths 3 and 4 spanned by two columns give 3 + 4 + 1 = 8 characters
 			// before the last column has to grow.
-			var ending = widths.Skip(column).Take(style.Columns).Sum() + style.Columns - 1;
-			widths[column + style.Columns - 1] += Math.Max(0, lines.Max(line => line.Length) - ending);
+			var spannedWidth = widths.Skip(column).Take(style.Columns).Sum() + style.Columns - 1;
+			widths[column + style.Columns - 1] += Math.Max(0, lines.Max(line => line.Length) - spannedWidth);
 			// Runs in cell order, so a later spanning cell sees the widths and heights earlier
 			// ones already enlarged; colspan=1 and rowspan=1 cells add nothing here because the
 			// first pass already sized them.
-			var extendHeight = heights.Skip(row).Take(style.Rows).Sum();
-			heights[row + style.Rows - 1] += Math.Max(0, lines.Length - extendHeight);
+			var spannedHeight = heights.Skip(row).Take(style.Rows).Sum();
+			heights[row + style.Rows - 1] += Math.Max(0, lines.Length - spannedHeight);
 		}
 
 		var columnAt = new int[tableColumns + 1];

@@ -38,7 +38,7 @@ internal static partial class OcrRecognition
     )
     {
         token.ThrowIfCancellationRequested();
-        var result=await(recognizeText??((png,ct)=>OpenAiOcr.RecognizeDocumentAsync(png,ct,true)))(image,token);
+        var result=await(recognizeText??((png,ct)=>OpenAiClient.RecognizeDocumentAsync(png,ct,true)))(image,token);
         token.ThrowIfCancellationRequested();
         // Only codes marked certain with non-blank text are trusted as they are.
         var certain=result.Codes.Where(c=>c.Certain&&!string.IsNullOrWhiteSpace(c.Text)).ToArray();

@@ -16,7 +16,7 @@ internal sealed record OcrCode(string Format, string Text, bool Certain);
 /// formatting, smart dictation, OCR). Model, reasoning level and the token limit per request come
 /// from AiModelSettings, the key from OPENAI_API_KEY and the address from OPENAI_BASE_URL.
 /// </summary>
-internal static class OpenAiOcr
+internal static class OpenAiClient
 {
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromMinutes(5) };
 

@@ -20,7 +20,7 @@ internal sealed class MicrophoneCapture : IAsyncDisposable
         string? defaultId = null;
         // With no default capture device WASAPI throws; the list is still returned with no entry
         // marked default.
-        try { using var default_ = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia); defaultId = default_.ID; }
+        try { using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia); defaultId = defaultDevice.ID; }
         catch (System.Runtime.InteropServices.COMException) { }
         var result = new List<MicrophoneDevice>();
         foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))

@@ -21,8 +21,8 @@ internal sealed class AudioSettingsPanel : UserControl
     private readonly Button test = new() { Content = "Test starten", Padding = new Thickness(12, 5), IsEnabled = false };
     private readonly ProgressBar meter = new() { Minimum = 0, Maximum = 60, Height = 22, Foreground = Brushes.ForestGreen };
     private readonly TextBlock level = new() { Text = "Kein Signal", HorizontalAlignment = HorizontalAlignment.Right };
-    private readonly TextBlock status = new() { Text = "Mikrofone werden geladen …", TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-    private readonly TextBlock signal = new() { Text = "Test ist ausgeschaltet.", TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+    private readonly TextBlock status = new() { Text = "Mikrofone werden geladen …", TextWrapping = TextWrapping.Wrap };
+    private readonly TextBlock signal = new() { Text = "Test ist ausgeschaltet.", TextWrapping = TextWrapping.Wrap };
     private readonly CheckBox stopDictationOnEdit = new() { Content = "Diktat bei eigenen Textänderungen beenden" };
     private readonly CheckBox intelligent = new() { Content = "Intelligentes Diktat – Korrekturen und Bearbeitungsaufträge verstehen" };
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(50) };
@@ -46,7 +46,7 @@ internal sealed class AudioSettingsPanel : UserControl
         intelligent.IsChecked = smart;
         var root = new StackPanel { Margin = new Thickness(14), Spacing = 12 };
         root.Children.Add(new TextBlock { Text = "Mikrofon", FontWeight = FontWeight.SemiBold });
-        microphones.ItemTemplate = new FuncDataTemplate<DeviceChoice>((item, _) => new TextBlock { Text = item?.Label, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        microphones.ItemTemplate = new FuncDataTemplate<DeviceChoice>((item, _) => new TextBlock { Text = item?.Label, TextWrapping = TextWrapping.Wrap });
         AutomationProperties.SetName(microphones, "Mikrofon auswählen");
         var mic = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 8 };
         mic.Children.Add(microphones);
@@ -69,22 +69,22 @@ internal sealed class AudioSettingsPanel : UserControl
         root.Children.Add(test);
         root.Children.Add(new TextBlock {
             Text = "Zum Testen sprechen. Grün: Signal vorhanden · Gelb: laut · Rot: Übersteuerungsgefahr. Der Test verwendet das gewählte Mikrofon lokal; es wird nichts gespeichert oder an OpenAI gesendet.",
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(53, 84, 111))
+            TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(53, 84, 111))
         });
         root.Children.Add(new TextBlock { Text = "Diktat", FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 8, 0, 0) });
         root.Children.Add(intelligent);
         root.Children.Add(new TextBlock {
             Text = "Setzt gesprochene Satzzeichen, Korrekturen und Formatierungswünsche um und fragt bei fehlenden Angaben nach. Verwendet das Chat-/Textmodell und den aktuellen Dokumenttext als Kontext. Änderungen erscheinen direkt im Text.",
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             Foreground = Brushes.SlateGray
         });
         root.Children.Add(stopDictationOnEdit);
         root.Children.Add(new TextBlock {
             Text = "Ausgeschaltet: Während des Diktats können Sie tippen und Text bearbeiten. Manuell bearbeitete Diktatabschnitte werden danach nicht mehr automatisch korrigiert. Gilt auch für eigene KI-Anweisungen.",
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             Foreground = new SolidColorBrush(Color.FromRgb(53, 84, 111))
         });
-        Content = new ScrollViewer { Content = root, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        Content = new ScrollViewer { Content = root, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         refresh.Click += async (_, _) => await RefreshAsync();
         test.Click += async (_, _) => await ToggleTestAsync();
         microphones.SelectionChanged += async (_, _) =>

@@ -152,9 +152,9 @@ internal sealed class DictationTextSession
         if (protectedItems.Contains(update.ItemId)) return true;
         if (!insertions.TryGetValue(update.ItemId, out DictationInsertion? insertion))
         {
-            if (!locations.TryGetValue(update.Position, out DictationPosition? base_)) return false;
+            if (!locations.TryGetValue(update.Position, out DictationPosition? location)) return false;
             // This is a location, not a cursor: if the user edits later, this item follows them.
-            var anchor = new DictationPosition(base_.Offset, afterInsertion: false);
+            var anchor = new DictationPosition(location.Offset, afterInsertion: false);
             positions.Add(anchor);
             anchors[update.ItemId] = anchor;
             insertion = new DictationInsertion(() => anchor.Offset, read, (offset, length, value) =>

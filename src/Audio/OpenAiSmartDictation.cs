@@ -141,7 +141,7 @@ internal static class OpenAiSmartDictation
                     })
             }
         };
-        JsonElement document = await OpenAiOcr.SendAsync(
+        JsonElement response = await OpenAiClient.SendAsync(
             new
             {
                 model = AiModelSettings.Model,
@@ -153,7 +153,7 @@ internal static class OpenAiSmartDictation
             },
             token,
             null);
-        string text = OpenAiOcr.ReadOutput(document);
+        string text = OpenAiClient.ReadOutput(response);
         // The excerpt start is passed so that parsed replacements keep absolute document offsets.
         // The excerpt text is passed so old_text can be checked against exactly what the model
         // saw.

@@ -73,7 +73,7 @@ internal sealed class RealtimeTranscription : IAsyncDisposable
             // The same address as the other AI functions (OPENAI_BASE_URL), with https turned into
             // wss and http into ws.
             await socket.ConnectAsync(
-                new Uri("ws" + OpenAiOcr.BaseUrl[4..] + "/realtime?intent=transcription"), token).ConfigureAwait(false);
+                new Uri("ws" + OpenAiClient.BaseUrl[4..] + "/realtime?intent=transcription"), token).ConfigureAwait(false);
             session = new RealtimeTranscription(socket, onText);
             await session.ConfigureAsync(model, token).ConfigureAwait(false);
             return session;
@@ -117,11 +117,11 @@ internal sealed class RealtimeTranscription : IAsyncDisposable
         // Der Empfang muss direkt nach dem Handshake laufen: Zwischen session.update und
         // session.updated kann Serverfehler (z. B. Modell abgelehnt) antworten, und das
         // nicht gelesene Server-Close hängt ClientWebSocket.SendAsync sonst dauerhaft.
-        Task completed = await Task.WhenAny(configured.Task, receiver)
+        Task finished = await Task.WhenAny(configured.Task, receiver)
             .WaitAsync(token).ConfigureAwait(false);
         // Rethrows a receiver fault, such as a server error sent before session.updated. If the
         // receiver ended without one, the check below reports the unconfirmed session.
-        await completed.ConfigureAwait(false);
+        await finished.ConfigureAwait(false);
         if (!configured.Task.IsCompletedSuccessfully)
         {
             throw new IOException("OpenAI hat die Diktat-Sitzung nicht bestätigt.");
@@ -160,8 +160,8 @@ internal sealed class RealtimeTranscription : IAsyncDisposable
 
     private async Task WatchAsync()
     {
-        Task completed = await Task.WhenAny(sender, receiver).ConfigureAwait(false);
-        await completed.ConfigureAwait(false);
+        Task finished = await Task.WhenAny(sender, receiver).ConfigureAwait(false);
+        await finished.ConfigureAwait(false);
     }
 
     private sealed record Packet(byte[]? Audio, long Position = 0);
@@ -413,9 +413,9 @@ internal sealed class RealtimeTranscription : IAsyncDisposable
         // The sender gets 8 s to flush and commit; after that, the server's answers get 15 s. A
         // timeout or fault throws out of FinishAsync.
         await sender.WaitAsync(TimeSpan.FromSeconds(8)).ConfigureAwait(false);
-        Task completed = await Task.WhenAny(finalized.Task, receiver)
+        Task finished = await Task.WhenAny(finalized.Task, receiver)
             .WaitAsync(TimeSpan.FromSeconds(15)).ConfigureAwait(false);
-        await completed.ConfigureAwait(false);
+        await finished.ConfigureAwait(false);
     }
 
     public async ValueTask DisposeAsync()

@@ -78,7 +78,7 @@ internal sealed class CameraCaptureWindow : Window
 
         // The button stays disabled until the preview reports a current frame, so a photo is never
         // taken before the camera delivers an image.
-        camera.StateChanged += () => Photo();
+        camera.StateChanged += () => UpdatePhotographButton();
         photograph.Click += async (_, _) =>
         {
             // The frame is read before the camera stops, so the photo is the image the user saw
@@ -98,7 +98,7 @@ internal sealed class CameraCaptureWindow : Window
         Closed += async (_, _) => await camera.CloseAsync();
     }
 
-    private void Photo()
+    private void UpdatePhotographButton()
     {
         photograph.IsEnabled = !takingPhoto && camera.HasCurrentFrame;
         // Opacity mirrors the enabled state because the custom template has no disabled look of

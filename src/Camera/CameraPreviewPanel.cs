@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -64,14 +63,14 @@ sealed class CameraPreviewPanel : UserControl
         TextBlock hint = new TextBlock { Text = "Die Vorschau bleibt lokal. Ohne gespeicherte Auswahl wird die höchste Auflösung verwendet; fotografiert wird in der ausgewählten Auflösung. Text möglichst scharf, gerade und ohne Spiegelungen vor die Kamera halten.", TextWrapping = TextWrapping.Wrap, Foreground = Brushes.SlateGray };
         Grid.SetRow(hint, 6);Grid.SetColumnSpan(hint,2);grid.Children.Add(hint);
         Content = grid;
-        ((ItemsControl)cameras).ItemTemplate = new FuncDataTemplate<CameraDevice>((d,_)=>new TextBlock{Text=d?.Name,TextWrapping=TextWrapping.Wrap});
-        ((ItemsControl)modes).ItemTemplate = new FuncDataTemplate<CameraMode>((m,_)=>new TextBlock{Text=m?.Label});
+        cameras.ItemTemplate = new FuncDataTemplate<CameraDevice>((d,_)=>new TextBlock{Text=d?.Name,TextWrapping=TextWrapping.Wrap});
+        modes.ItemTemplate = new FuncDataTemplate<CameraMode>((m,_)=>new TextBlock{Text=m?.Label});
         Avalonia.Automation.AutomationProperties.SetName(cameras,"Kamera auswählen");
         Avalonia.Automation.AutomationProperties.SetName(modes,"Kameraauflösung auswählen");
         refresh.Click+=async(_,_)=>await RefreshAsync();
         test.Click+=async(_,_)=>{ if(capture is null)await StartAsync();else await StopAsync(); };
-        ((SelectingItemsControl)cameras).SelectionChanged+=async(_,_)=>{ if(loading)return;await StopAsync();ChooseModes();if(autoStart)await StartAsync(); };
-        ((SelectingItemsControl)modes).SelectionChanged+=async(_,_)=>{ if(loading)return;this.selection=new((((SelectingItemsControl)cameras).SelectedItem as CameraDevice)?.Id,((SelectingItemsControl)modes).SelectedItem as CameraMode is {Id:var id}?id:null);await StopAsync();if(autoStart)await StartAsync(); };
+        cameras.SelectionChanged+=async(_,_)=>{ if(loading)return;await StopAsync();ChooseModes();if(autoStart)await StartAsync(); };
+        modes.SelectionChanged+=async(_,_)=>{ if(loading)return;this.selection=new((cameras.SelectedItem as CameraDevice)?.Id,modes.SelectedItem as CameraMode is {Id:var id}?id:null);await StopAsync();if(autoStart)await StartAsync(); };
         timer.Tick+=async(_,_)=>await RenderAsync();UpdateControls();
     }
 
@@ -80,14 +79,14 @@ sealed class CameraPreviewPanel : UserControl
 
     void ChooseModes()
     {
-        loading=true;var d=((SelectingItemsControl)cameras).SelectedItem as CameraDevice;
+        loading=true;var d=cameras.SelectedItem as CameraDevice;
         // The saved mode applies only to the saved device. Any other device falls back to its
         // first mode.
         string? preferred=d?.Id==selection.DeviceId?selection.Mode:null;
-        ((ItemsControl)modes).ItemsSource=d?.Modes;
-        ((SelectingItemsControl)modes).SelectedItem=d?.Modes.FirstOrDefault(m=>m.Id==preferred)??d?.Modes.FirstOrDefault();
+        modes.ItemsSource=d?.Modes;
+        modes.SelectedItem=d?.Modes.FirstOrDefault(m=>m.Id==preferred)??d?.Modes.FirstOrDefault();
         // Store the resolved mode so that Selection reflects what will actually be used.
-        if(d is not null)selection=new(d.Id,(((SelectingItemsControl)modes).SelectedItem as CameraMode)?.Id);
+        if(d is not null)selection=new(d.Id,(modes.SelectedItem as CameraMode)?.Id);
         loading=false;UpdateControls();
     }
 
@@ -97,9 +96,9 @@ sealed class CameraPreviewPanel : UserControl
         // below.
         if(closed||busy)return;await StopAsync();busy=loading=true;UpdateControls();status.Text="Kameras werden gesucht …";
         try
-        {var found=await Task.Run(CameraCapture.EnumerateDevices);if(closed)return;loaded=true;((ItemsControl)cameras).ItemsSource=found;
-            ((SelectingItemsControl)cameras).SelectedItem=selection.DeviceId is null?found.FirstOrDefault():found.FirstOrDefault(d=>d.Id==selection.DeviceId);
-            ChooseModes();status.Text=found.Count==0?"Keine Kamera gefunden. Bitte Kamera anschließen und aktualisieren.":((SelectingItemsControl)cameras).SelectedItem is null?"Die gespeicherte Kamera ist nicht angeschlossen. Bitte eine Kamera auswählen.":"Kamera bereit. Die Auflösungen sind nach Bildgröße sortiert.";
+        {var found=await Task.Run(CameraCapture.EnumerateDevices);if(closed)return;loaded=true;cameras.ItemsSource=found;
+            cameras.SelectedItem=selection.DeviceId is null?found.FirstOrDefault():found.FirstOrDefault(d=>d.Id==selection.DeviceId);
+            ChooseModes();status.Text=found.Count==0?"Keine Kamera gefunden. Bitte Kamera anschließen und aktualisieren.":cameras.SelectedItem is null?"Die gespeicherte Kamera ist nicht angeschlossen. Bitte eine Kamera auswählen.":"Kamera bereit. Die Auflösungen sind nach Bildgröße sortiert.";
         }
         catch(Exception ex){ShowError(ex);}
         finally{busy=loading=false;UpdateControls();if(autoStart&&!closed)await StartAsync();}
@@ -113,22 +112,22 @@ sealed class CameraPreviewPanel : UserControl
 
     async Task StartAsync()
     {
-        if(closed||busy||((SelectingItemsControl)cameras).SelectedItem is not CameraDevice camera||((SelectingItemsControl)modes).SelectedItem is not CameraMode mode)return;
-        // The 20-second timeout bounds how long opening may block. The token is disposed when the
+        if(closed||busy||cameras.SelectedItem is not CameraDevice camera||modes.SelectedItem is not CameraMode mode)return;
+        // The 20-second timeout bounds how long opening may block. It is disposed when the
         // method returns, after the finally block has cleared startup.
-        busy=true;UpdateControls();status.Text="Kamera wird geöffnet …";using var token=new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        busy=true;UpdateControls();status.Text="Kamera wird geöffnet …";using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(20));
         // Exposed so StopAsync can cancel an open that is still in progress.
-        startup=token;
+        startup=timeout;
         // Serializes opening and releasing, so a capture is never opened while another is being
         // disposed.
         await operations.WaitAsync();
         try
         {
-            if(closed||token.IsCancellationRequested)return;
-            capture=await Task.Run(()=>CameraCapture.StartAsync(camera,mode,token.Token));
+            if(closed||timeout.IsCancellationRequested)return;
+            capture=await Task.Run(()=>CameraCapture.StartAsync(camera,mode,timeout.Token));
             // A stop or close arrived while the camera was opening. Release the new capture at
             // once so it is not left running with no owner.
-            if(closed||token.IsCancellationRequested){await ReleaseAsync();return;}
+            if(closed||timeout.IsCancellationRequested){await ReleaseAsync();return;}
             placeholder.IsVisible=false;
             status.Text="Livebild · "+mode.Label;
             timer.Start();
@@ -233,7 +232,7 @@ sealed class CameraPreviewPanel : UserControl
     void UpdateControls()
     {
         refresh.IsEnabled=modes.IsEnabled=cameras.IsEnabled=!closed&&!busy;
-        test.IsEnabled=!closed&&!busy&&((SelectingItemsControl)cameras).SelectedItem is CameraDevice&&((SelectingItemsControl)modes).SelectedItem is CameraMode;
+        test.IsEnabled=!closed&&!busy&&cameras.SelectedItem is CameraDevice&&modes.SelectedItem is CameraMode;
         test.Content=capture is null?(autoStart?"Vorschau starten":"Testbild starten"):"Vorschau stoppen";
         StateChanged?.Invoke();
     }

@@ -579,10 +579,10 @@ sealed class RemotePasswordWindow : Window
 
     internal RemotePasswordWindow(RemoteProfile profile)
     {
-        bool key = profile.UsesKey;
-        Title = key ? "Passphrase" : "Passwort";
+        bool usesKey = profile.UsesKey;
+        Title = usesKey ? "Passphrase" : "Passwort";
         Width = 400;
-        remember.Content = (key ? "Passphrase" : "Passwort") + " speichern (verschlüsselt)";
+        remember.Content = (usesKey ? "Passphrase" : "Passwort") + " speichern (verschlüsselt)";
         SizeToContent = SizeToContent.Height;
         CanResize = false;
         ShowInTaskbar = false;
@@ -608,7 +608,7 @@ sealed class RemotePasswordWindow : Window
             {
                 new TextBlock
                 {
-                    Text = key
+                    Text = usesKey
                         ? $"Passphrase des Schlüssels „{Path.GetFileName(profile.KeyFile)}“ für {profile.User}@{profile.Host} ({profile.Name})"
                         : $"Passwort für {profile.User}@{profile.Host} ({profile.Name})",
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,

@@ -93,8 +93,8 @@ internal static class RemoteProbe
                 var entries = await client.ListAsync("/", limit.Token);
                 // The fingerprint is appended only when the service presented one the test had to
                 // accept.
-                var where = fingerprint is null ? "" : $" · Fingerabdruck {fingerprint}";
-                return new(protocol, port, true, $"Anmeldung und Ordnerliste funktionieren ({entries.Count} Einträge in „/“){where}.", fingerprint);
+                var fingerprintNote = fingerprint is null ? "" : $" · Fingerabdruck {fingerprint}";
+                return new(protocol, port, true, $"Anmeldung und Ordnerliste funktionieren ({entries.Count} Einträge in „/“){fingerprintNote}.", fingerprint);
             }
             finally { await client.DisposeAsync(); }
         }

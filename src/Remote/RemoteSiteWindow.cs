@@ -196,11 +196,11 @@ internal sealed class RemoteSiteWindow : Window
     {
         keyLabel.IsVisible = keyRow.IsVisible = protocol == RemoteProtocol.Sftp;
         defaultKey.IsVisible = defaultKeyFile is not null && string.IsNullOrWhiteSpace(keyFileInput.Text);
-        var encrypted = KeyFile.Length > 0;
-        var label = encrypted ? "Passphrase" : "Passwort";
+        var usesKey = KeyFile.Length > 0;
+        var label = usesKey ? "Passphrase" : "Passwort";
         passwordLabel.Text = label;
         passwordInput.PlaceholderText = hadPassword ? "unverändert (gespeichert)"
-            : encrypted ? "nur falls der Schlüssel eine hat" : "";
+            : usesKey ? "nur falls der Schlüssel eine hat" : "";
         savePasswordInput.Content = OperatingSystem.IsWindows()
             ? $"{label} speichern (verschlüsselt, an dein Windows-Konto gebunden)"
             : $"{label} speichern (im Schlüsselbund des Desktops)";

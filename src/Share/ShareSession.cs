@@ -701,7 +701,7 @@ internal sealed class ShareSession
     {
         // This is captured before outstanding and buffer are cleared below, because both are
         // dropped unsent.
-        bool hadUnsaidChanges = outstanding is not null || buffer is not null;
+        bool hadUnsentChanges = outstanding is not null || buffer is not null;
         revision = rev;
         outstanding = null;
         buffer = null;
@@ -721,7 +721,7 @@ internal sealed class ShareSession
         }
         // After the text is replaced, the stored inverses point at text that no longer exists.
         undo.Clear();
-        if (hadUnsaidChanges)
+        if (hadUnsentChanges)
             Notice?.Invoke("Der Text wurde mit dem Server abgeglichen; die letzten, noch nicht übertragenen Änderungen gingen dabei verloren.");
     }
 
@@ -792,10 +792,10 @@ internal sealed class ShareSession
             // outside the document.
             return Math.Clamp(index, 0, length);
         }
-        List<(int From, int To)> mine = ranges.OfType<JsonArray>().Where(r => r.Count == 2)
+        List<(int From, int To)> localRanges = ranges.OfType<JsonArray>().Where(r => r.Count == 2)
             .Select(r => (Adjust((int)r[0]!), Adjust((int)r[1]!))).ToList();
         ShareParticipant? participant = Participants.FirstOrDefault(p => p.Id == id);
-        if (participant is not null) cursors.Set(participant, mine);
+        if (participant is not null) cursors.Set(participant, localRanges);
     }
 
     // --- Undo / redo (local edits only) -----------------------------------------------------

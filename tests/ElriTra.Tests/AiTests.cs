@@ -168,9 +168,9 @@ public sealed class AiTests(OpenAiStandIn standIn) : IClassFixture<OpenAiStandIn
     [Fact]
     public void RefusedAndEmptyRepliesAreErrors()
     {
-        var refusal = Assert.Throws<InvalidOperationException>(() => OpenAiOcr.ReadOutput("""{"output":[{"type":"message","content":[{"type":"refusal","refusal":"Nein."}]}]}"""));
+        var refusal = Assert.Throws<InvalidOperationException>(() => OpenAiClient.ReadOutput("""{"output":[{"type":"message","content":[{"type":"refusal","refusal":"Nein."}]}]}"""));
         Assert.Equal("Die KI hat die Anfrage abgelehnt: Nein.", refusal.Message);
-        var empty = Assert.Throws<InvalidOperationException>(() => OpenAiOcr.ReadOutput("""{"output":[{"type":"reasoning","summary":[]}]}"""));
+        var empty = Assert.Throws<InvalidOperationException>(() => OpenAiClient.ReadOutput("""{"output":[{"type":"reasoning","summary":[]}]}"""));
         Assert.Equal("Die KI hat keine Antwort geliefert.", empty.Message);
     }
 }
