@@ -183,8 +183,8 @@ public sealed partial class MainWindow
 		string file = d.Remote?.Url.FileName ?? d.Path!;
 		LanguageDetector.FileType? detected = file != null ? LanguageDetector.TypeOf(file) : null;
 		languageCurrent.Text = "Aktuell: " + d.EditorLanguage + " · " + d.Name
-							   + (detected != null ? " (" + detected.Description + ")" : "")
-							   + "\n" + "Beim Öffnen wird die Sprache aus der Endung bzw. dem Inhalt erkannt; hier nur wählen, wenn das danebenliegt.";
+			+ (detected != null ? " (" + detected.Description + ")" : "")
+			+ "\n" + "Beim Öffnen wird die Sprache aus der Endung bzw. dem Inhalt erkannt; hier nur wählen, wenn das danebenliegt.";
 		// The detected type is preselected only when it matches the active language, so among
 		// several types of one language the one matching the file's extension is highlighted.
 		languagePreferred = detected?.Language == d.EditorLanguage ? detected : null;
