@@ -318,6 +318,9 @@ namespace ElriTra
             // The border is removed before maximizing so the window covers the whole screen.
             this.FormBorderStyle = FormBorderStyle.None;
             this.WindowState = FormWindowState.Maximized;
+            // The text box is no tab stop, so showing the form would leave it without an active
+            // control, which Cut, Copy and Paste act on.
+            this.ActiveControl = this.MainRichTextBox;
 
             // Runs after InitializeComponent, so the stored colours and font replace the designer
             // defaults.

@@ -123,6 +123,20 @@ public sealed class ElriTraFromTests : IDisposable
     }
 
     [Fact]
+    public void PasteFromTheMenuWorksRightAfterTheStart()
+    {
+        form.Show();
+        Clipboard.SetText("hello");
+
+        // No click into the text first: the menu acts on the form's active control.
+        form.PasteToolStripMenuItem.PerformClick();
+
+        Assert.Contains("hello", form.MainRichTextBox.Text);
+        Assert.True(form.Visible);
+        form.Close();
+    }
+
+    [Fact]
     public void RtfSaveKeepsFormattingReadableBack()
     {
         string path = Path.Combine(folder, "brief.rtf");
